@@ -1,0 +1,14 @@
+namespace ImapMigration.Core.License;
+
+public enum ActivationResult
+{
+    Ok,
+    AlreadyActivated,
+    Blocked,
+    ServerError,
+    Invalid,
+    ActivationKeyMismatch,
+    InvalidKey,
+    Expired,
+    NoEmail
+}

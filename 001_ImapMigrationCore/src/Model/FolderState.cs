@@ -1,0 +1,9 @@
+namespace ImapMigration.Core.Model;
+
+public enum FolderState
+{
+    Pending,
+    Running,
+    Done,
+    Failed
+}

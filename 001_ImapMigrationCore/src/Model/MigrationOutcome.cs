@@ -1,0 +1,8 @@
+namespace ImapMigration.Core.Model;
+
+public enum MigrationOutcome
+{
+    Completed,
+    Stopped,
+    Failed
+}

@@ -1,0 +1,18 @@
+/*
+ * Five string keys share the provider.note. prefix and name notes for app passwords, Gmail
+ * Workspace, Yahoo, iCloud and Microsoft sign-in.
+ */
+namespace ImapMigration.Transport.Providers;
+
+// 프로바이더별 안내 문구의 안정 키.
+public static class ProviderNoteKeys
+{
+    /// <summary>
+    /// This is the generic key; Yahoo and iCloud have their own app-password keys beside it.
+    /// </summary>
+    public const string AppPassword = "provider.note.appPassword";
+    public const string GmailWorkspace = "provider.note.gmailWorkspace";
+    public const string YahooAppPassword = "provider.note.yahooAppPassword";
+    public const string ICloudAppPassword = "provider.note.icloudAppPassword";
+    public const string MicrosoftSignIn = "provider.note.microsoftSignIn";
+}
