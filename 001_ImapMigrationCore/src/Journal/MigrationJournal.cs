@@ -207,6 +207,27 @@ public sealed partial class MigrationJournal : IDisposable
         Write(new { type = "session-end", at = DateTimeOffset.Now, sessionId = _sessionId, outcome, errorCode });
 
     /// <summary>
+    /// Appends one record as a single JSON line and flushes it, so a crash loses at most the line
+    /// being written. A failure to write stops the run as a <see cref="JournalWriteException"/>.
+    /// </summary>
+    private void Write(object record)
+    {
+        byte[] line = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(record, WriteOptions) + "\n");
+        lock (_gate)
+        {
+            try
+            {
+                _stream.Write(line);
+                _stream.Flush();
+            }
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException or UnauthorizedAccessException)
+            {
+                throw new JournalWriteException($"Не записывается журнал переноса: {JournalPath}", ex);
+            }
+        }
+    }
+
+    /// <summary>
     /// Enum values are stored as their names, which Revive parses back. The six member names are
     /// the ones Endpoint reads.
     /// </summary>
@@ -575,7 +596,7 @@ public sealed partial class MigrationJournal : IDisposable
     private static MailboxEndpoint Revive(JournalEndpoint endpoint) => new(
         endpoint.Host,
         endpoint.Port,
-        Enum.TryParse(endpoint.Security, out SecurityMode security) ? security : SecurityMode.StartTLS,
+        Enum.TryParse(endpoint.Security, out SecurityMode security) ? security : SecurityMode.StartTls,
         endpoint.UserName,
         Enum.TryParse(endpoint.Auth, out AuthKind auth) ? auth : AuthKind.Password,
         Enum.TryParse(endpoint.Provider, out ProviderKind provider) ? provider : ProviderKind.Generic);

@@ -9,5 +9,5 @@ public sealed record MigrationItem(
     string? Subject,
     long Size,
     ItemResult Result,
-    string? ErrorCode,
-    string? Detail);
+    string? ErrorCode = null,
+    string? Detail = null);
