@@ -388,7 +388,7 @@ public sealed class RatingService
 			bool store = IsStore;
 
 			string answer = await RatingNet
-				.PostAsync("https://www.pelrodex.example/socrm/api/rating.php", RateFields(stars, who), RatingUrls.UserAgent(_product.Version), RatingNet.PostTimeout)
+				.PostAsync(RatingUrls.RateUrl, RateFields(stars, who), RatingUrls.UserAgent(_product.Version), RatingNet.PostTimeout)
 				.ConfigureAwait(false);
 
 			(string EventId, string Title) parsed = ParseRateAnswer(answer);
@@ -585,7 +585,7 @@ public sealed class RatingService
 
 				if (outcome != StoreReviewOutcome.Cancelled)
 				{
-					await RatingNet.PostAsync("https://www.pelrodex.example/socrm/api/rating.php", click, agent, RatingNet.PostTimeout)
+					await RatingNet.PostAsync(RatingUrls.RateUrl, click, agent, RatingNet.PostTimeout)
 						.ConfigureAwait(false);
 				}
 			}
@@ -659,7 +659,7 @@ public sealed class RatingService
 			byte[]? file = withLog ? await Task.Run(() => ReadLog(hid, os)).ConfigureAwait(false) : null;
 
 			string result = await RatingNet.UploadAsync(
-				"https://www.pelrodex.example/socrm/api/uploadlog.php", fields, file, LogFileName(_product.LogPath),
+				RatingUrls.UploadUrl, fields, file, LogFileName(_product.LogPath),
 				RatingUrls.UploadUserAgent(_product.Sku, _product.Version), RatingNet.UploadTimeout)
 				.ConfigureAwait(false);
 
@@ -863,7 +863,7 @@ public sealed class RatingService
 		{
 			try
 			{
-				await RatingNet.PostAsync("https://www.pelrodex.example/socrm/api/rating.php", fields, agent, RatingNet.PostTimeout).ConfigureAwait(false);
+				await RatingNet.PostAsync(RatingUrls.RateUrl, fields, agent, RatingNet.PostTimeout).ConfigureAwait(false);
 			}
 			catch (Exception ex) when (ex is not OutOfMemoryException)
 			{
