@@ -336,7 +336,7 @@ public sealed class AppCommandRouter : IDisposable
         {
             // The log names the first stage with Error status; the code is taken from the result,
             // then from that stage, then "?".
-            var failed = result.Stages.FirstOrDefault(st => st.Status == CheckStatus.Error);
+            var failed = result.Stages.FirstOrDefault(st => st.Status == CheckStatus.Failed);
             // The raw server response is appended after " | ", the part of a line where
             // ScrubLogLine also replaces logins.
             AppLog.Warn(BridgePayloads.Name(side) + " mailbox check failed at "
@@ -717,7 +717,7 @@ public sealed class AppCommandRouter : IDisposable
             // Settings are saved only when the server's answer completes an activation; any other
             // result is just logged.
             ActivationResult result = _license.CompleteActivation(_settings, key.LicenseKey, key.Email, response);
-            if (result == ActivationResult.Activated)
+            if (result == ActivationResult.Ok)
             {
                 SaveSettings();
                 AppLog.Info("Installer licence key activated on first run");
@@ -769,7 +769,7 @@ public sealed class AppCommandRouter : IDisposable
                 ct)
             .ConfigureAwait(false);
         ActivationResult result = _license.CompleteActivation(_settings, key, email, response);
-        if (result != ActivationResult.Activated)
+        if (result != ActivationResult.Ok)
         {
             // The result's name is sent in camel case, for example a value named "InvalidKey"
             // becomes "invalidKey".

@@ -52,9 +52,9 @@ public static class BridgePayloads
         return new MailboxEndpoint(
             host,
             port,
-            Enum(source.Str("security"), SecurityMode.Tls),
+            Enum(source.Str("security"), SecurityMode.SslTls),
             source.Str("userName").Trim(),
-            Enum(source.Str("auth"), AuthKind.Plain),
+            Enum(source.Str("auth"), AuthKind.Password),
             Enum(source.Str("provider"), ProviderKind.Generic));
     }
 

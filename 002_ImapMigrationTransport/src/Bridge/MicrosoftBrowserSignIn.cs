@@ -29,7 +29,7 @@ public sealed class MicrosoftBrowserSignIn : IMicrosoftSignIn
         // this same instance once its sign-in has finished.
         var authenticator = new GraphAuthenticator(_options);
         GraphSignInResult result = await authenticator
-            .SignInAsync(ct: ct, loginHint: loginHint)
+            .SignInAsync(cancellationToken: ct, loginHint: loginHint)
             .ConfigureAwait(false);
 
         // Only the result kind is logged, not the account or any token.

@@ -3,18 +3,17 @@
  * the inner exception keeps the original failure, and an optional help link is set through an
  * object initializer.
  */
-using ImapMigration.Core.Protocol;
 using ImapMigration.Transport.Common;
 
 namespace ImapMigration.Transport.Bridge;
 
-/// <summary>A command failure with the <see cref="Errors"/> code UI expects.</summary>
+/// <summary>A command failure with the <see cref="TransportErrorCodes"/> code UI expects.</summary>
 public sealed class UiCommandException : Exception
 {
     /// <summary>
     /// Creates an exception.
     /// </summary>
-    /// <param name="code"><see cref="Errors"/> code.</param>
+    /// <param name="code"><see cref="TransportErrorCodes"/> code.</param>
     /// <param name="message">Diagnostic detail.</param>
     /// <param name="inner">Inner exception.</param>
     public UiCommandException(string code, string message, Exception? inner = null)
@@ -24,7 +23,7 @@ public sealed class UiCommandException : Exception
         Code = code;
     }
 
-    /// <summary><see cref="Errors"/> code.</summary>
+    /// <summary><see cref="TransportErrorCodes"/> code.</summary>
     public string Code { get; }
 
     /// <summary>Optional user guidance URL.</summary>

@@ -28,7 +28,7 @@ public static partial class ImapErrorClassifier
     /// <summary>
     /// Declared as a constant so it can serve as a pattern in the is tests below.
     /// </summary>
-    private const SecurityMode SslSecurity = SecurityMode.Ssl;
+    private const SecurityMode SslSecurity = SecurityMode.SslTls;
 
     /// <summary>
     /// The trailing word boundary rejects longer numbers: AADSTS650011 does not match, but
@@ -131,9 +131,9 @@ public static partial class ImapErrorClassifier
             return stage switch
             {
                 CheckStage.Dns => new("DNS_FAILED", "Server name lookup timed out."),
-                CheckStage.TcpConnect => new("CONNECT_FAILED", "The server did not accept the connection in time: wrong port or a firewall."),
-                CheckStage.TlsHandshake when security is SslSecurity => new("SERVER_SILENT", "The server accepted the connection but never started the TLS handshake."),
-                CheckStage.TlsHandshake => new("TLS_FAILED", "The server sent no plain-text greeting: this port most likely expects SSL/TLS."),
+                CheckStage.Connect => new("CONNECT_FAILED", "The server did not accept the connection in time: wrong port or a firewall."),
+                CheckStage.Tls when security is SslSecurity => new("SERVER_SILENT", "The server accepted the connection but never started the TLS handshake."),
+                CheckStage.Tls => new("TLS_FAILED", "The server sent no plain-text greeting: this port most likely expects SSL/TLS."),
                 _ => new(fromText ?? "CONNECT_FAILED", "The server stopped responding."),
             };
         }
@@ -149,7 +149,7 @@ public static partial class ImapErrorClassifier
 
         // Other socket errors during connect put their code in the message, for example
         // ConnectionRefused.
-        if (socketError is not null && stage == CheckStage.TcpConnect)
+        if (socketError is not null && stage == CheckStage.Connect)
         {
             return new("CONNECT_FAILED", $"Cannot connect to the server ({socketError.SocketErrorCode}).");
         }
@@ -160,9 +160,9 @@ public static partial class ImapErrorClassifier
         {
             case CheckStage.Dns:
                 return new("DNS_FAILED", "Server name cannot be resolved.");
-            case CheckStage.TcpConnect:
+            case CheckStage.Connect:
                 return new("CONNECT_FAILED", "Cannot connect to the server.");
-            case CheckStage.TlsHandshake:
+            case CheckStage.Tls:
                 // A certificate that Validate rejected is reported before anything the server
                 // said.
                 if (certificate is { Called: true, Accepted: false })
@@ -184,7 +184,7 @@ public static partial class ImapErrorClassifier
 
                 // The message depends on the security mode: with Ssl it suggests the port expects
                 // STARTTLS or plain text, otherwise it names the handshake after STARTTLS.
-                if (error is SslHandshakeException or AuthenticationException)
+                if (error is SslHandshakeException or System.Security.Authentication.AuthenticationException)
                 {
                     return new("TLS_FAILED", security is SslSecurity ? "SSL/TLS handshake failed: this port most likely expects STARTTLS or no encryption." : "SSL/TLS handshake failed after STARTTLS.");
                 }
@@ -197,11 +197,11 @@ public static partial class ImapErrorClassifier
                 }
 
                 return new("TLS_FAILED", security is SslSecurity ? "The connection broke during the SSL/TLS handshake." : "The server closed the connection: this port most likely expects SSL/TLS.");
-            case CheckStage.Greeting:
+            case CheckStage.Capability:
                 // Server text wins; otherwise connection-type exceptions give CONNECT_FAILED and
                 // anything else gives UNKNOWN.
                 return new(fromText ?? (error is IOException or ImapProtocolException ? "CONNECT_FAILED" : "UNKNOWN"), "The server did not report its capabilities.");
-            case CheckStage.Authenticate:
+            case CheckStage.Login:
                 // Recognised server text, including AUTH_FAILED, takes precedence over the
                 // exception type.
                 if (fromText is not null)
@@ -231,7 +231,7 @@ public static partial class ImapErrorClassifier
     /// Trims multi-line server text to one readable line and decodes base64 continuation lines that
     /// carry a JSON document.
     /// </summary>
-    public static string? Tidy(string? raw, int maxLength = 600)
+    public static string? Tidy(string? raw, int maximumLength = 600)
     {
         // Blank or null input gives null, not an empty string.
         if (string.IsNullOrWhiteSpace(raw))
@@ -257,9 +257,9 @@ public static partial class ImapErrorClassifier
 
         var joined = string.Join(" | ", lines);
         // For example, raw lines "a1 NO fail", a blank line and "+ abc" yield "a1 NO fail | +
-        // abc", and the short continuation is left undecoded. Past maxLength the text is cut and
-        // three dots are added, so the result can reach maxLength plus three characters.
-        return joined.Length <= maxLength ? joined : joined[..maxLength] + "...";
+        // abc", and the short continuation is left undecoded. Past maximumLength the text is cut and
+        // three dots are added, so the result can reach maximumLength plus three characters.
+        return joined.Length <= maximumLength ? joined : joined[..maximumLength] + "...";
     }
 
     /// <summary>

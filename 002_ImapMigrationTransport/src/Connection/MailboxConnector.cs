@@ -38,7 +38,7 @@ public sealed class MailboxConnector : IMailboxConnector
     /// </summary>
     private static readonly CheckStage[] StageOrder =
     {
-        CheckStage.Dns, CheckStage.Tcp, CheckStage.Tls,
+        CheckStage.Dns, CheckStage.Connect, CheckStage.Tls,
         CheckStage.Capability, CheckStage.Login, CheckStage.ListFolders
     };
 
@@ -167,7 +167,7 @@ public sealed class MailboxConnector : IMailboxConnector
         report?.Invoke(Ok(CheckStage.Dns, "Server name resolved.", resolvedVia));
 
         var (socket, remote) = await NetworkSteps.ConnectAsync(endpoint, addresses, _options, ct).ConfigureAwait(false);
-        report?.Invoke(Ok(CheckStage.Tcp, "Connected.", remote));
+        report?.Invoke(Ok(CheckStage.Connect, "Connected.", remote));
 
         var transcript = new ServerTranscript();
         var certificate = _options.NewCertificateObservation();
@@ -186,7 +186,7 @@ public sealed class MailboxConnector : IMailboxConnector
             var host = endpoint.Host.Trim();
             var secure = endpoint.Security switch
             {
-                SecurityMode.ImplicitTls => SecureSocketOptions.SslOnConnect,
+                SecurityMode.SslTls => SecureSocketOptions.SslOnConnect,
                 SecurityMode.StartTls => SecureSocketOptions.StartTls,
                 _ => SecureSocketOptions.None
             };
@@ -199,9 +199,9 @@ public sealed class MailboxConnector : IMailboxConnector
                     await client.ConnectAsync(socket, host, endpoint.Port, secure, token).ConfigureAwait(false);
                     return true;
                 },
-                onTimeout: (error, timedOut) => TlsRaw(transcript, certificate, error, timedOut),
-                ct: ct, onTimeoutCleanup: socket.Dispose, certificate: certificate,
-                capturedServerFacts: () => transcript.Since(0)).ConfigureAwait(false);
+                rawOnError: (error, timedOut) => TlsRaw(transcript, certificate, error, timedOut),
+                ct: ct, onTimeout: socket.Dispose, certificate: certificate,
+                serverText: () => transcript.Since(0)).ConfigureAwait(false);
 
             // The greeting is the first transcript line, trimmed to 300 characters, or empty when
             // the server sent nothing.
@@ -226,9 +226,9 @@ public sealed class MailboxConnector : IMailboxConnector
                     await AuthenticateAsync(client, endpoint, credentials, token).ConfigureAwait(false);
                     return true;
                 },
-                onTimeout: (_, _) => ImapErrorClassifier.Tidy(transcript.Since(loginMark), maximumLength: 600)
+                rawOnError: (_, _) => ImapErrorClassifier.Tidy(transcript.Since(loginMark), maximumLength: 600)
                     ?? CapabilityRaw(client, transcript),
-                ct: ct, capturedServerFacts: () => transcript.Since(loginMark)).ConfigureAwait(false);
+                ct: ct, serverText: () => transcript.Since(loginMark)).ConfigureAwait(false);
 
             // The detail is the server's tagged completion from the sign-in exchange, trimmed to
             // 300 characters.
@@ -247,8 +247,8 @@ public sealed class MailboxConnector : IMailboxConnector
                         var root = client.PersonalNamespaces.Count > 0 ? client.PersonalNamespaces[0] : new FolderNamespace('/', string.Empty);
                         return await client.GetFoldersAsync(root, cancellationToken: token).ConfigureAwait(false);
                     },
-                    onTimeout: (_, _) => ImapErrorClassifier.Tidy(transcript.Since(listMark), maximumLength: 600),
-                    ct: ct, capturedServerFacts: () => transcript.Since(listMark)).ConfigureAwait(false);
+                    rawOnError: (_, _) => ImapErrorClassifier.Tidy(transcript.Since(listMark), maximumLength: 600),
+                    ct: ct, serverText: () => transcript.Since(listMark)).ConfigureAwait(false);
 
                 // Only the first 12 names are shown: with 15 folders the detail is "15 folders: "
                 // followed by 12 names and ", ...".
@@ -297,7 +297,7 @@ public sealed class MailboxConnector : IMailboxConnector
                 "The server refuses sign-in without encryption (LOGINDISABLED): choose SSL/TLS or STARTTLS.", null);
         }
 
-        if (endpoint.Auth == AuthKind.OAuth2Microsoft)
+        if (endpoint.Auth == AuthKind.MicrosoftOAuth)
         {
             var accessToken = await AcquireMicrosoftTokenAsync(endpoint, credentials, ct).ConfigureAwait(false);
             await client.AuthenticateAsync(
@@ -396,7 +396,7 @@ public sealed class MailboxConnector : IMailboxConnector
             "AUTH_APP_PASSWORD_REQUIRED" => ProviderCatalog.ForKind(endpoint.Provider)?.AppPasswordHelpUrl
                   ?? "https://support.google.com/accounts/answer/185833",
             "AUTH_ADMIN_CONSENT_REQUIRED" when !string.IsNullOrWhiteSpace(_options.MicrosoftClientId) =>
-                AdminConsentInfo.BuildUrl(_options.MicrosoftClientId!, AdminConsentInfo.ResolveTenant(endpoint.UserName)),
+                AadErrorParser.BuildAdminConsentUrl(_options.MicrosoftClientId!, AadErrorParser.TenantHintFromAddress(endpoint.UserName)),
             _ => null
         };
 
@@ -404,7 +404,7 @@ public sealed class MailboxConnector : IMailboxConnector
         // earlier link came with the failure.
         if (failure.Code == "AUTH_ADMIN_CONSENT_REQUIRED" && !string.IsNullOrWhiteSpace(_options.MicrosoftClientId))
         {
-            url = AdminConsentInfo.BuildUrl(_options.MicrosoftClientId!, AdminConsentInfo.ResolveTenant(endpoint.UserName));
+            url = AadErrorParser.BuildAdminConsentUrl(_options.MicrosoftClientId!, AadErrorParser.TenantHintFromAddress(endpoint.UserName));
         }
 
         // The original exception is reused when the link is unchanged, so repeated calls do not

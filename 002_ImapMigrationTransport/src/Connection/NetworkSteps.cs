@@ -25,7 +25,7 @@ internal static class NetworkSteps
         // spaces fails here with DNS_FAILED instead of reaching the resolver.
         var host = endpoint.Host?.Trim() ?? string.Empty;
         if (host.Length == 0)
-            throw new StageFailureException(CheckStage.Network, "DNS_FAILED",
+            throw new StageFailureException(CheckStage.Dns, "DNS_FAILED",
                 "Server name is empty.", null);
 
         if (IPAddress.TryParse(host, out var literal))
@@ -35,7 +35,7 @@ internal static class NetworkSteps
         // tells a DNS timeout, given in whole seconds, apart from a socket error formatted by
         // SocketDetail.
         var all = await RunStageAsync(
-            CheckStage.Network, endpoint.Security, options.DnsTimeout,
+            CheckStage.Dns, endpoint.Security, options.DnsTimeout,
             token => options.Resolve(host, token),
             (error, timedOut) => timedOut
                 ? $"{host}: no DNS answer in {options.DnsTimeout.TotalSeconds:0} s"
@@ -50,7 +50,7 @@ internal static class NetworkSteps
             .OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1)
             .ToArray();
         if (ordered.Length == 0)
-            throw new StageFailureException(CheckStage.Network, "DNS_FAILED",
+            throw new StageFailureException(CheckStage.Dns, "DNS_FAILED",
                 "Server name has no IP address.", $"{host}: no A/AAAA records");
 
         return (ordered, $"{host} -> " + string.Join(", ", ordered.Select(a => a.ToString())));

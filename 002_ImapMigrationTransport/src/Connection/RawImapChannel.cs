@@ -88,7 +88,7 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
                 {
                     var current = stream;
                     // Implicit TLS: the handshake comes before any IMAP byte is read.
-                    if (endpoint.Security == SecurityMode.Ssl)
+                    if (endpoint.Security == SecurityMode.SslTls)
                         current = await HandshakeAsync(current, host, certificate, token).ConfigureAwait(false);
 
                     var greeting = await ReadLineAsync(current, token).ConfigureAwait(false);
@@ -155,7 +155,7 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
                 // Sign-in has its own CommandTimeout. The collected login lines serve both as the
                 // raw detail and as the text the classifier inspects.
                 await NetworkSteps.RunStageAsync(
-                    CheckStage.Auth, endpoint.Security, options.CommandTimeout,
+                    CheckStage.Login, endpoint.Security, options.CommandTimeout,
                     async token => { await channel.LoginAsync(endpoint, credentials, connector, loginLines, token).ConfigureAwait(false); return true; },
                     (_, _) => ImapErrorClassifier.Tidy(loginLines.ToString(), 600),
                     ct,
@@ -190,7 +190,7 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
         if (string.IsNullOrWhiteSpace(endpoint.UserName))
             throw new TransportException("AUTH_FAILED", "User name is empty.");
 
-        if (endpoint.Auth == AuthKind.Microsoft)
+        if (endpoint.Auth == AuthKind.MicrosoftOAuth)
         {
             // Token acquisition runs inside the Auth stage, so its time counts against
             // CommandTimeout.

@@ -9,5 +9,5 @@ public interface IProviderCatalog
 {
     IReadOnlyList<ProviderPreset> All { get; }
 
-    ProviderPreset Detect(string emailAddress);
+    ProviderPreset? Detect(string emailAddress);
 }

@@ -173,13 +173,13 @@ public sealed class GraphAuthenticator : IGraphAccessProvider {
         // AADSTS65001/90094/90099 — consent required or tenant administrator consent needed.
         var converted = AadErrorParser.Classify(responseBody: (error as MsalServiceException)?.ResponseBody, message: error.Message, clientId: options.ClientId, tenantIdOrDomain: AadErrorParser.TenantHintFromAddress(account), error);
         // For the consent case, a new exception is built with the same code and message, and its
-        // HelpUrl comes from AdminConsentInfo.BuildUrl instead of the one Classify attached. Every
+        // HelpUrl comes from AadErrorParser.BuildAdminConsentUrl instead of the one Classify attached. Every
         // other result passes through unchanged.
         return converted.Code is not "AUTH_ADMIN_CONSENT_REQUIRED"
             ? converted
             : new TransportException(converted.Code, converted.Message, error) {
                 // with a tenant in the hand — a link leading straight there, otherwise to `common`.
-                HelpUrl = AdminConsentInfo.BuildUrl(options.ClientId, AadErrorParser.TenantHintFromAddress(account)),
+                HelpUrl = AadErrorParser.BuildAdminConsentUrl(options.ClientId, AadErrorParser.TenantHintFromAddress(account)),
             };
 
     }

@@ -63,9 +63,9 @@ public sealed class FolderMapper : IFolderMapper
     {
         // An Unknown role matches a selectable destination folder with the same full name,
         // ignoring case. A virtual role always returns null.
-        if (folder.Role == FolderRole.Unknown || FolderRoles.IsVirtual(folder.Role))
+        if (folder.Role == FolderRole.None || FolderRoles.IsVirtual(folder.Role))
             // custom folders match by their exact name only; virtual folders have no counterpart
-            return folder.Role != FolderRole.Unknown
+            return folder.Role != FolderRole.None
                 ? null
                 : target.FirstOrDefault(t =>
                     t.CanSelect && string.Equals(t.FullName, folder.FullName, StringComparison.OrdinalIgnoreCase));

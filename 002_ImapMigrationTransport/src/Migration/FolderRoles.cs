@@ -51,7 +51,7 @@ public static class FolderRoles
 
         var leaf = ImapMailboxName.LastSegment(fullName, separator);
         // Only the last segment is looked up, ignoring case, so "Lists/Sent" with '/' gives Sent.
-        return ByName.TryGetValue(leaf, out var role) ? role : FolderRole.Unknown;
+        return ByName.TryGetValue(leaf, out var role) ? role : FolderRole.None;
     }
 
     public static FolderRole FromSpecialUse(FolderAttributes attributes)
@@ -66,16 +66,16 @@ public static class FolderRoles
         if (attributes.HasFlag(FolderAttributes.Archive)) return FolderRole.Archive;
         if (attributes.HasFlag(FolderAttributes.All)) return FolderRole.All;
         if (attributes.HasFlag(FolderAttributes.Important)) return FolderRole.Important;
-        if (attributes.HasFlag(FolderAttributes.Flagged)) return FolderRole.Starred;
-        return FolderRole.Unknown;
+        if (attributes.HasFlag(FolderAttributes.Flagged)) return FolderRole.Flagged;
+        return FolderRole.None;
     }
 
     /// <summary>Gmail's folders that exist only as views.</summary>
-    public static bool IsVirtual(FolderRole role) => role is FolderRole.All or FolderRole.Starred or FolderRole.Important;
+    public static bool IsVirtual(FolderRole role) => role is FolderRole.All or FolderRole.Flagged or FolderRole.Important;
 
     /// <summary>Whether new mappings start selected. Virtual folders, trash and junk stay off by default.</summary>
     public static bool SelectedByDefault(FolderRole role) => role is not (
-        FolderRole.All or FolderRole.Starred or FolderRole.Important
+        FolderRole.All or FolderRole.Flagged or FolderRole.Important
         or FolderRole.Trash or FolderRole.Junk);
 
     /// <summary>
@@ -84,7 +84,7 @@ public static class FolderRoles
     public static string? NoteFor(FolderRole role) => role switch
     {
         FolderRole.All => "GMAIL_ALL_MAIL_DUPLICATES",
-        FolderRole.Important or FolderRole.Starred => "GMAIL_VIRTUAL_FOLDER",
+        FolderRole.Important or FolderRole.Flagged => "GMAIL_VIRTUAL_FOLDER",
         _ => null,
     };
 

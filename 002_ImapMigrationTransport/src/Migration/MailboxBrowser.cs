@@ -84,14 +84,14 @@ public sealed class MailboxBrowser : IMailboxBrowser
             bool isInbox = string.Equals(folder.FullName, "INBOX", StringComparison.OrdinalIgnoreCase);
             // INBOX wins over any attribute, a special-use role over the name-based guess.
             FolderRole role = isInbox ? FolderRole.Inbox
-                : specialRole != FolderRole.Normal ? specialRole
+                : specialRole != FolderRole.None ? specialRole
                 : FolderRoles.FromName(folder.FullName, folder.DirectorySeparator);
 
             bool isVirtual = FolderRoles.IsVirtual(specialRole);
             // Only non-INBOX folders with a special-use role are whitelisted, and isVirtual is
             // judged from the special-use role alone, never the name guess.
             result.Add(new MailFolderInfo(folder.FullName, folder.DirectorySeparator, role,
-                whitelisted: !isInbox && specialRole != FolderRole.Normal, count, validity, canSelect, isVirtual));
+                !isInbox && specialRole != FolderRole.None, count, validity, canSelect, isVirtual));
         }
 
         return result;

@@ -198,7 +198,7 @@ public sealed class MigrationEngine : IMigrationEngine
                     try
                     {
                         await WithReconnectAsync(context, () => CopyFolderAsync(context, run)).ConfigureAwait(false);
-                        run.Counters.State = FolderState.Complete;
+                        run.Counters.State = FolderState.Done;
                     }
                     catch (FolderFailureException ex)
                     {
@@ -605,7 +605,7 @@ public sealed class MigrationEngine : IMigrationEngine
         run.Counters.Errors++;
         context.Tracker.LastErrorCode = "CONNECTION_LOST";
         context.Tracker.Item(new MigrationItem(run.Map.Source, uid, MessageKeys.SubjectOf(summary), summary.Size ?? 0,
-            ItemResult.Error, "CONNECTION_LOST", reason));
+            ItemResult.Failed, "CONNECTION_LOST", reason));
         AppLog.Warn($"Folder {run.Label}: gave up on uid {uid} ({summary.Size ?? 0} bytes) after {drops} drops, moving on.");
     }
 
@@ -663,7 +663,7 @@ public sealed class MigrationEngine : IMigrationEngine
         {
             journal.WriteSkipped(sourceName, validity, uid, "EXISTS", null);
             counters.SkippedExisting++;
-            Item(ItemResult.Skipped, size, null, null);
+            Item(ItemResult.Exists, size, null, null);
             return;
         }
 
@@ -675,7 +675,7 @@ public sealed class MigrationEngine : IMigrationEngine
                 string.Create(CultureInfo.InvariantCulture, $"{size} bytes > APPENDLIMIT {appendLimit.Value}"));
             counters.SkippedTooLarge++;
             tracker.LastErrorCode = "MESSAGE_TOO_LARGE";
-            Item(ItemResult.SkippedTooLarge, size, "MESSAGE_TOO_LARGE", null);
+            Item(ItemResult.TooLarge, size, "MESSAGE_TOO_LARGE", null);
             return;
         }
 
@@ -716,7 +716,7 @@ public sealed class MigrationEngine : IMigrationEngine
                     AppLog.Warn($"Source refused FETCH of uid {uid} ({size} bytes): {ex.ResponseText}");
                     counters.Errors++;
                     tracker.LastErrorCode = "APPEND_REJECTED";
-                    Item(ItemResult.Error, size, "APPEND_REJECTED", ex.ResponseText);
+                    Item(ItemResult.Failed, size, "APPEND_REJECTED", ex.ResponseText);
                     return;
                 }
 
@@ -804,7 +804,7 @@ public sealed class MigrationEngine : IMigrationEngine
                 AppLog.Warn($"Target refused uid {uid} as too large ({size} bytes): {result.TaggedResponse}");
                 counters.SkippedTooLarge++;
                 tracker.LastErrorCode = "MESSAGE_TOO_LARGE";
-                Item(ItemResult.SkippedTooLarge, size, "MESSAGE_TOO_LARGE", result.TaggedResponse);
+                Item(ItemResult.TooLarge, size, "MESSAGE_TOO_LARGE", result.TaggedResponse);
                 return;
             }
 

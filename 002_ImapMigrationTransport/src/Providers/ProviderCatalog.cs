@@ -37,7 +37,7 @@ public sealed class ProviderCatalog : IProviderCatalog
     /// </summary>
     public static readonly ProviderPreset Gmail = new(
         ProviderKind.Gmail, GmailId, "Gmail", "imap.gmail.com", 993,
-        SecurityMode.ImplicitTls, AuthKind.AppPassword,
+        SecurityMode.SslTls, AuthKind.Password,
         GmailAppPasswordUrl, "provider.note.gmailWorkspace");
 
     /// <summary>
@@ -46,7 +46,7 @@ public sealed class ProviderCatalog : IProviderCatalog
     /// </summary>
     public static readonly ProviderPreset Microsoft = new(
         ProviderKind.Microsoft, MicrosoftId, "Microsoft 365 / Outlook.com",
-        "outlook.office365.com", 993, SecurityMode.ImplicitTls, AuthKind.OAuth2,
+        "outlook.office365.com", 993, SecurityMode.SslTls, AuthKind.MicrosoftOAuth,
         null, "provider.note.microsoftSignIn");
 
     /// <summary>
@@ -54,7 +54,7 @@ public sealed class ProviderCatalog : IProviderCatalog
     /// </summary>
     public static readonly ProviderPreset Yahoo = new(
         ProviderKind.Yahoo, YahooId, "Yahoo Mail",
-        "imap.mail.yahoo.com", 993, SecurityMode.ImplicitTls, AuthKind.AppPassword,
+        "imap.mail.yahoo.com", 993, SecurityMode.SslTls, AuthKind.Password,
         YahooAppPasswordUrl, "provider.note.yahooAppPassword");
 
     /// <summary>
@@ -62,15 +62,15 @@ public sealed class ProviderCatalog : IProviderCatalog
     /// </summary>
     public static readonly ProviderPreset ICloud = new(
         ProviderKind.ICloud, ICloudId, "iCloud Mail",
-        "imap.mail.me.com", 993, SecurityMode.ImplicitTls, AuthKind.AppPassword,
+        "imap.mail.me.com", 993, SecurityMode.SslTls, AuthKind.Password,
         ICloudAppPasswordUrl, "provider.note.icloudAppPassword");
 
     /// <summary>
     /// Any other server: host, port and secure mode are filled in by the user.
     /// </summary>
     public static readonly ProviderPreset Other = new(
-        ProviderKind.Other, OtherId, "Other IMAP server", string.Empty, 993,
-        SecurityMode.ImplicitTls, AuthKind.AppPassword, null, null);
+        ProviderKind.Generic, OtherId, "Other IMAP server", string.Empty, 993,
+        SecurityMode.SslTls, AuthKind.Password, null, null);
 
     /// <summary>
     /// These sets compare case-insensitively, although DomainOf has already lowercased the domain

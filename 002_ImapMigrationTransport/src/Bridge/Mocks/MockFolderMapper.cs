@@ -47,14 +47,14 @@ public sealed class MockFolderMapper : IFolderMapper
             // Notes are chosen in this order: an All Mail role, then a virtual folder, then a
             // missing target, which gets WILL_BE_CREATED; an existing ordinary folder gets no
             // note.
-            string? note = folder.Role == FolderRole.AllMail
+            string? note = folder.Role == FolderRole.All
                 ? "GMAIL_ALL_MAIL_DUPLICATES"
                 : folder.IsGmailVirtual
                     ? "GMAIL_VIRTUAL_FOLDER"
                     : exists ? null : "WILL_BE_CREATED";
             // Virtual folders and folders with the Trash, Junk or All Mail role start unselected.
             bool selected = !folder.IsGmailVirtual &&
-                            folder.Role is not (FolderRole.Trash or FolderRole.Junk or FolderRole.AllMail);
+                            folder.Role is not (FolderRole.Trash or FolderRole.Junk or FolderRole.All);
             mappings.Add(new FolderMapping(folder.FullName, targetPath, exists, selected, note));
         }
         return mappings;

@@ -22,7 +22,7 @@ public sealed class MockMailboxConnector : IMailboxConnector
     /// </summary>
     private static readonly CheckStage[] Order =
     {
-        CheckStage.Resolve, CheckStage.Tcp, CheckStage.Tls, CheckStage.Capabilities, CheckStage.Login, CheckStage.Folders,
+        CheckStage.Dns, CheckStage.Connect, CheckStage.Tls, CheckStage.Capability, CheckStage.Login, CheckStage.ListFolders,
     };
 
     public async Task<ConnectionCheckResult> CheckAsync(
@@ -65,7 +65,7 @@ public sealed class MockMailboxConnector : IMailboxConnector
             }
             else
             {
-                stages.Add(Report(progress, new CheckStageResult(stage, CheckStatus.Passed, null, Ok(stage, endpoint), Raw(stage, endpoint))));
+                stages.Add(Report(progress, new CheckStageResult(stage, CheckStatus.Ok, null, Ok(stage, endpoint), Raw(stage, endpoint))));
             }
         }
 
@@ -81,20 +81,20 @@ public sealed class MockMailboxConnector : IMailboxConnector
 
     private static string Ok(CheckStage stage, MailboxEndpoint endpoint) => stage switch
     {
-        CheckStage.Resolve => endpoint.Host + " resolved",
-        CheckStage.Tcp => $"connected to {endpoint.Host}:{endpoint.Port}",
+        CheckStage.Dns => endpoint.Host + " resolved",
+        CheckStage.Connect => $"connected to {endpoint.Host}:{endpoint.Port}",
         CheckStage.Tls => "TLS 1.3, certificate valid",
-        CheckStage.Capabilities => "IMAP4rev1 UIDPLUS SPECIAL-USE MOVE",
+        CheckStage.Capability => "IMAP4rev1 UIDPLUS SPECIAL-USE MOVE",
         CheckStage.Login => "logged in as " + endpoint.UserName,
         _ => "folder list received",
     };
 
     private static string? Raw(CheckStage stage, MailboxEndpoint endpoint) => stage switch
     {
-        CheckStage.Tcp => $"* OK [CAPABILITY IMAP4rev1] {endpoint.Host} ready",
-        CheckStage.Capabilities => "* CAPABILITY IMAP4rev1 UIDPLUS SPECIAL-USE MOVE CONDSTORE",
+        CheckStage.Connect => $"* OK [CAPABILITY IMAP4rev1] {endpoint.Host} ready",
+        CheckStage.Capability => "* CAPABILITY IMAP4rev1 UIDPLUS SPECIAL-USE MOVE CONDSTORE",
         CheckStage.Login => "A4 OK LOGIN completed",
-        CheckStage.Folders => "A5 OK LIST completed",
+        CheckStage.ListFolders => "A5 OK LIST completed",
         _ => null,
     };
 

@@ -7,7 +7,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using ImapMigration.Core.Model;
-using ImapMigration.Transport.Auth;
+using ImapMigration.Transport.Graph;
 using ImapMigration.Transport.Common;
 
 namespace ImapMigration.Transport.Bridge.Mocks;
@@ -36,7 +36,7 @@ public sealed class MockMicrosoftSignIn : IMicrosoftSignIn
                 "AADSTS65001: The user or administrator has not consented to use the application.",
                 null)
                 {
-                    HelpUrl = AdminConsentInfo.BuildUrl(App.MockClientId, "contoso-locked.com", "https://login.microsoftonline.com/common/oauth2/nativeclient"),
+                    HelpUrl = AadErrorParser.BuildAdminConsentUrl(App.MockClientId, "contoso-locked.com", "https://login.microsoftonline.com/common/oauth2/nativeclient"),
                 };
         if (hint.Equals("cancel@outlook.com", StringComparison.OrdinalIgnoreCase))
             throw new TransportException("AUTH_CANCELLED", "the sign-in window was closed", null);

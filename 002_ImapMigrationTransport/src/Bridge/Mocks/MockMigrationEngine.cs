@@ -92,26 +92,26 @@ public sealed class MockMigrationEngine : IMigrationEngine
         var reconnectShown = false;
         var started = DateTimeOffset.Now;
 
-        Report(progress, plans, states, MigrationPhase.Scanning, null, null, 0, null);
+        Report(progress, plans, states, MigrationPhase.Connecting, null, null, 0, null);
         // Fixed pauses use CancellationToken.None, so cancellation is noticed only at the explicit
         // checks and during the tick delay.
         await Task.Delay(600, CancellationToken.None).ConfigureAwait(false);
 
         foreach (var folder in plans)
         {
-            if (ct.IsCancellationRequested) { outcome = MigrationOutcome.Cancelled; break; }
+            if (ct.IsCancellationRequested) { outcome = MigrationOutcome.Stopped; break; }
             var state = states[folder.Source];
             state.State = FolderState.Running;
-            Report(progress, plans, states, MigrationPhase.Preparing, folder.Source, null, 0, lastErrorCode);
+            Report(progress, plans, states, MigrationPhase.Indexing, folder.Source, null, 0, lastErrorCode);
             await Task.Delay(400, CancellationToken.None).ConfigureAwait(false);
 
             while (state.Processed < folder.Planned)
             {
                 // Breaking here leaves the folder Running, not Done; the outer loop sees the
                 // Cancelled outcome and stops too.
-                if (ct.IsCancellationRequested) { outcome = MigrationOutcome.Cancelled; break; }
+                if (ct.IsCancellationRequested) { outcome = MigrationOutcome.Stopped; break; }
                 try { await Task.Delay(TickMs, ct).ConfigureAwait(false); }
-                catch (OperationCanceledException) { outcome = MigrationOutcome.Cancelled; break; }
+                catch (OperationCanceledException) { outcome = MigrationOutcome.Stopped; break; }
 
                 // The step is capped at what remains, so Processed lands exactly on Planned and
                 // the while loop ends.
@@ -137,20 +137,20 @@ public sealed class MockMigrationEngine : IMigrationEngine
                     Eta(started, states.Values.Sum(s => s.Processed), totalPlanned), 0, lastErrorCode);
             }
 
-            if (outcome == MigrationOutcome.Cancelled) break;
+            if (outcome == MigrationOutcome.Stopped) break;
             state.State = FolderState.Done;
             Report(progress, plans, states, MigrationPhase.Copying, folder.Source, null, 0, lastErrorCode);
         }
 
-        if (outcome == MigrationOutcome.Cancelled)
+        if (outcome == MigrationOutcome.Stopped)
         {
-            Report(progress, plans, states, MigrationPhase.Cancelling, null, null, 0, lastErrorCode);
+            Report(progress, plans, states, MigrationPhase.Stopping, null, null, 0, lastErrorCode);
             await Task.Delay(400, CancellationToken.None).ConfigureAwait(false);
         }
 
         var totals = Sum(plans, states);
         // Sent after a cancellation as well, and always with a zero ETA.
-        Report(progress, plans, states, MigrationPhase.Finishing, null, TimeSpan.Zero, 0, lastErrorCode);
+        Report(progress, plans, states, MigrationPhase.Done, null, TimeSpan.Zero, 0, lastErrorCode);
         var report = WriteReport(request, plans, states, totals, outcome, started);
 
         // The journal path is the report path with its extension swapped to .jsonl; an error code
@@ -164,10 +164,10 @@ public sealed class MockMigrationEngine : IMigrationEngine
         // With the switch off, the list is always empty.
         if (!_unfinished) return Array.Empty<UnfinishedMigration>();
 
-        var source = new MailboxEndpoint("imap.gmail.com", 993, SecurityMode.Tls,
+        var source = new MailboxEndpoint("imap.gmail.com", 993, SecurityMode.SslTls,
                                          "demo.sender@gmail.com", AuthKind.Password, ProviderKind.Gmail);
-        var target = new MailboxEndpoint("outlook.office365.com", 993, SecurityMode.Tls,
-                                         "demo.receiver@demo-studio.example", AuthKind.OAuth, ProviderKind.Microsoft);
+        var target = new MailboxEndpoint("outlook.office365.com", 993, SecurityMode.SslTls,
+                                         "demo.receiver@demo-studio.example", AuthKind.MicrosoftOAuth, ProviderKind.Microsoft);
 
         // A single fixed record stamped three hours before the call, with 2140 copied, five folder
         // mappings, and no date limits.
@@ -265,7 +265,7 @@ public sealed class MockMigrationEngine : IMigrationEngine
             if (inbox && state.Processed % 3 == 0)
             {
                 state.SkippedExisting++;
-                _recent.Add(new MigrationItem(folder.Source, id, subject, size, ItemResult.AlreadyExists));
+                _recent.Add(new MigrationItem(folder.Source, id, subject, size, ItemResult.Exists));
                 continue;
             }
 
