@@ -28,7 +28,11 @@ internal static class MessageKeys
     ];
 
     /// <summary>Fetch request for the source messages.</summary>
-    public static IFetchRequest SourceRequest { get; }
+    public static IFetchRequest SourceRequest { get; } = new FetchRequest(MessageSummaryItems.UniqueId | MessageSummaryItems.Size
+        | MessageSummaryItems.Flags | MessageSummaryItems.InternalDate | MessageSummaryItems.Headers)
+    {
+        Headers = new HeaderSet(Headers)
+    };
 
     /// <summary>Fetch request for the per-account target index.</summary>
     public static IFetchRequest IndexRequest { get; } = new FetchRequest(MessageSummaryItems.Headers | MessageSummaryItems.Size)
@@ -37,14 +41,14 @@ internal static class MessageKeys
     };
 
     /// <summary>Fetch request for the trial window.</summary>
-    public static IFetchRequest TrialRequest { get; }
+    public static IFetchRequest TrialRequest { get; } = new FetchRequest(MessageSummaryItems.UniqueId | MessageSummaryItems.InternalDate);
 
     /// <summary>Reduce a decoded message summary to its dedup key. Same definition the index uses.</summary>
     public static string KeyOf(IMessageSummary summary)
         => DedupFingerprint.KeyOf(
             Raw(summary, HeaderId.MessageId),
+            Raw(summary, HeaderId.Date),
             Raw(summary, HeaderId.From),
-            Raw(summary, HeaderId.To),
             Raw(summary, HeaderId.Subject),
             summary.Size ?? 0);
 
