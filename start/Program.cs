@@ -39,7 +39,6 @@ public static class Program
         {
             AppPaths.DataDirectory = Path.GetFullPath(args[data + 1]);
         }
-        RatingUrls.Server = Environment.GetEnvironmentVariable(RatingUrls.ServerVariable) is { Length: > 0 } rating ? rating : StubUrl + "rating/";
 
         var host = new ConsoleHost(Console.Out);
         using var router = CreateRouter(host, args.Contains("--mock"));
@@ -59,6 +58,7 @@ public static class Program
     public static AppCommandRouter CreateRouter(IUiHostServices host, bool mock)
     {
         string journal = Path.Combine(AppPaths.DataDirectory, "journal");
+        RatingUrls.Server = Environment.GetEnvironmentVariable(RatingUrls.ServerVariable) is { Length: > 0 } rating ? rating : StubUrl + "rating/";
         string? clientId = Environment.GetEnvironmentVariable("IMM_MS_CLIENT_ID");
         string activation = Environment.GetEnvironmentVariable("IMM_ACTIVATION_URL") is { Length: > 0 } url ? url : StubUrl;
         var connector = new MailboxConnector(new ConnectionOptions { MicrosoftClientId = clientId });
