@@ -125,7 +125,7 @@ public static partial class ImapErrorClassifier
         var fromText = FromServerText(serverText + " " + ErrorText(error));
 
         // On timeout the stage alone picks the code; server text only matters for stages other
-        // than Dns, TcpConnect and TlsHandshake, with CONNECT_FAILED as the fallback.
+        // than Dns, Connect and Tls, with CONNECT_FAILED as the fallback.
         if (timedOut)
         {
             return stage switch
@@ -154,7 +154,7 @@ public static partial class ImapErrorClassifier
             return new("CONNECT_FAILED", $"Cannot connect to the server ({socketError.SocketErrorCode}).");
         }
 
-        // Without a matching socket error the stage decides; Dns and TcpConnect always return
+        // Without a matching socket error the stage decides; Dns and Connect always return
         // their generic code.
         switch (stage)
         {

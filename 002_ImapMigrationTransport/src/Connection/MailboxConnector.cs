@@ -182,7 +182,7 @@ public sealed class MailboxConnector : IMailboxConnector
 
         try
         {
-            // Any Security value other than ImplicitTls or StartTls connects with no encryption.
+            // Any Security value other than SslTls or StartTls connects with no encryption.
             var host = endpoint.Host.Trim();
             var secure = endpoint.Security switch
             {
