@@ -31,8 +31,8 @@ internal static class MockWorld
             return credentials.AccessTokenProvider is null ? (CheckStage.Login, "AUTH_FAILED", "A1 NO AUTHENTICATE failed.") : null;
         if (credentials.Password == "wrong")
             return (CheckStage.Login, "AUTH_FAILED", "A1 NO [AUTHENTICATIONFAILED] Invalid credentials");
-        if (endpoint.Provider == ProviderKind.Gmail && (credentials.Password ?? string.Empty).Replace(" ", "") is { } appPassword
-            && (appPassword.Length != 16 || !appPassword.All(char.IsAsciiLetter)))
+        string appPassword = (credentials.Password ?? string.Empty).Replace(" ", "");
+        if (endpoint.Provider == ProviderKind.Gmail && (appPassword.Length != 16 || !appPassword.All(char.IsAsciiLetter)))
             return (CheckStage.Login, "AUTH_APP_PASSWORD_REQUIRED", "A1 NO [ALERT] Application-specific password required");
         return null;
     }
