@@ -133,4 +133,27 @@ public sealed class ImapTests
         Assert.Contains(report, host.Opened);
         Assert.Equal("BAD_REQUEST", await router.Fails("journal.open", new { reportPath = "/etc/passwd" }));
     }
+
+    /// <summary>A server that reads the APPEND command, then answers with the given lines; what the client sends after is dropped.</summary>
+    private sealed class ScriptedChannel(string replies) : ImapMigration.Transport.Contracts.IRawImapChannel
+    {
+        public Stream Stream { get; } = new Replies(System.Text.Encoding.ASCII.GetBytes(replies));
+        public string NextTag() => "A1";
+        public ValueTask DisposeAsync() => default;
+
+        private sealed class Replies(byte[] lines) : MemoryStream(lines)
+        {
+            public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken ct = default) => default;
+        }
+    }
+
+    [Fact]
+    public async Task AnAppendWaitsPastAnUntaggedLineForTheContinuation()
+    {
+        var channel = new ScriptedChannel("* 4 EXISTS\r\n+ go ahead\r\nA1 OK [APPENDUID 7 9] done\r\n");
+        var result = await ImapMigration.Transport.Migration.RawAppendCommand.ExecuteAsync(channel, "INBOX", [],
+            DateTimeOffset.UnixEpoch, new MemoryStream(new byte[5]), 5);
+        Assert.True(result.Ok);
+        Assert.Equal(9u, result.Uid);
+    }
 }

@@ -200,8 +200,14 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
             await WriteAsync(_stream, tag + " AUTHENTICATE XOAUTH2 " + response + "\r\n", ct).ConfigureAwait(false);
 
             // A wrong token is answered with a "+" challenge that must be answered before the failure shows.
+            // Untagged lines before it are logged and the wait goes on.
             var first = await ReadLineAsync(_stream, ct).ConfigureAwait(false);
             serverLines.Append(first).Append("\r\n");
+            while (first.StartsWith('*'))
+            {
+                first = await ReadLineAsync(_stream, ct).ConfigureAwait(false);
+                serverLines.Append(first).Append("\r\n");
+            }
             if (first.StartsWith('+'))
             {
                 await WriteAsync(_stream, "\r\n", ct).ConfigureAwait(false);

@@ -1,9 +1,9 @@
 /*
  * Builds one mapping for each selectable source folder. Each folder first looks for a destination
- * counterpart by role, or by exact name when its role is unknown. Without a counterpart, its path
- * is rewritten with the destination separator and marked to be created. Unmatched names that clash
- * with a name already used get a numeric suffix. The default selection and the note come from
- * FolderRoles.
+ * counterpart by role, or by exact name in the destination separator when its role is unknown.
+ * Without a counterpart, its path is rewritten with the destination separator and marked to be
+ * created. Unmatched names that clash with a name already used get a numeric suffix. The default
+ * selection and the note come from FolderRoles.
  */
 using System.Globalization;
 using ImapMigration.Core.Model;
@@ -32,7 +32,7 @@ public sealed class FolderMapper : IFolderMapper
             // Non-selectable folders produce no mapping at all.
             if (!folder.CanSelect) continue;
 
-            var counterpart = MatchByRole(folder, target);
+            var counterpart = MatchByRole(folder, target, separator);
             var name = counterpart?.FullName
                        ?? ImapMailboxName.ConvertPath(folder.FullName, folder.Separator, separator);
 
@@ -59,16 +59,16 @@ public sealed class FolderMapper : IFolderMapper
 
     // System folders match by their semantic role, never by name: Gmail's "Отправленные"
     // must end up in "Sent Items", not in a freshly created "Отправленные".
-    private static MailFolderInfo? MatchByRole(MailFolderInfo folder, IReadOnlyList<MailFolderInfo> target)
+    private static MailFolderInfo? MatchByRole(MailFolderInfo folder, IReadOnlyList<MailFolderInfo> target, char separator)
     {
-        // An Unknown role matches a selectable destination folder with the same full name,
-        // ignoring case. A virtual role always returns null.
+        // An Unknown role matches a selectable destination folder with the same full name, written
+        // with the destination separator, ignoring case. A virtual role always returns null.
         if (folder.Role == FolderRole.None || FolderRoles.IsVirtual(folder.Role))
             // custom folders match by their exact name only; virtual folders have no counterpart
             return folder.Role != FolderRole.None
                 ? null
                 : target.FirstOrDefault(t =>
-                    t.CanSelect && string.Equals(t.FullName, folder.FullName, StringComparison.OrdinalIgnoreCase));
+                    t.CanSelect && string.Equals(t.FullName, ImapMailboxName.ConvertPath(folder.FullName, folder.Separator, separator), StringComparison.OrdinalIgnoreCase));
 
         var counterparts = target
             .Where(t => t.CanSelect && t.Role == folder.Role && !t.IsGmailVirtual)

@@ -1,6 +1,6 @@
 /*
  * Reduces a fetched message summary to the values the migration compares: a dedup key built from
- * the raw Message-ID, From, To and Subject header values plus the message size, a decoded Subject,
+ * the raw Message-ID, Date, From and Subject header values plus the message size, a decoded Subject,
  * a normalised Message-ID, and the flag keywords to copy across. The Headers list is what the
  * index fetch request asks for, so KeyOf sees the same fields on every target summary it reduces.
  * A header absent from a summary reaches the key builder as null, and a missing size as 0.

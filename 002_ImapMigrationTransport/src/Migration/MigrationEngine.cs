@@ -115,7 +115,7 @@ public sealed class MigrationEngine : IMigrationEngine
 
         var tracker = new ProgressTracker(progress, _options.Clock, _options.ProgressInterval);
         CopiedIndex copied;
-        MigrationJournal journal;
+        MigrationJournal? journal = null;
         try
         {
             // The copied index is built from the existing journal file before Open appends to it.
@@ -129,7 +129,8 @@ public sealed class MigrationEngine : IMigrationEngine
         {
             // If the journal cannot be read, opened or started, nothing is connected: the run
             // fails at once with zero withheld letters, and the summary still carries both file
-            // paths.
+            // paths. A journal opened before the failure is closed again.
+            journal?.Dispose();
             AppLog.Write(LogLevel.Error, $"Migration journal cannot be written: {journalPath}", ex);
             tracker.LastErrorCode = "JOURNAL_WRITE_FAILED";
             tracker.SetPhase(MigrationPhase.Done, folder: null);

@@ -1,7 +1,7 @@
 /*
  * Sends an IMAP APPEND over a raw channel and returns the outcome as a value. ExecuteAsync builds
  * the request line with BuildCommand, which formats the date with FormatInternalDate, and waits
- * for the server's continuation. It then streams exactly the promised number of bytes from the
+ * past any untagged lines for the server's continuation. It then streams exactly the promised number of bytes from the
  * source and reads lines until the tagged answer arrives. A tagged OK is parsed by ParseAppendUid;
  * any other answer goes through Failure, which classifies the transcript with ClassifyFailure and
  * ThrottleHint. The channel's stream is shared with the caller, so reads take one byte at a time
@@ -86,9 +86,14 @@ public static class RawAppendCommand {
         var tag = channel.NextTag();
         await WriteAsync(stream, BuildCommand(tag, mailbox, flags, internalDate, size), ct).ConfigureAwait(false);
         // The server answers the literal either with a line starting with '+', meaning send the
-        // bytes, or with a refusal. No message byte goes out before this line has been read.
+        // bytes, or with a refusal. Untagged lines before it go to the transcript and the wait goes
+        // on. No message byte goes out before this line has been read.
         var first = await ReadLineAsync(stream, ct).ConfigureAwait(false);
         var transcript = new StringBuilder(first);
+        while (first.StartsWith('*')) {
+            first = await ReadLineAsync(stream, ct).ConfigureAwait(false);
+            transcript.Append('\n').Append(first);
+        }
         if (!first.StartsWith('+')) {
             // rejected before a byte was sent: still a tagged answer. `[TRYCREATE]` comes out as an ordinary failure code.
             var early = IsTagged(first, tag) ? new List<string> { first } : await ReadUntilTaggedAsync(stream, tag, transcript, ct).ConfigureAwait(false);

@@ -61,7 +61,7 @@ public sealed class MockMailboxConnector : IMailboxConnector
             {
                 broken = true;
                 errorCode = code;
-                stages.Add(Report(progress, new CheckStageResult(stage, CheckStatus.Failed, code, code, reason)));
+                stages.Add(Report(progress, new CheckStageResult(stage, CheckStatus.Failed, code, reason)));
             }
             else
             {

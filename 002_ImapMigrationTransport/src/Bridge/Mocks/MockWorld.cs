@@ -19,7 +19,7 @@ internal static class MockWorld
         [CheckStage.Capability] = 150, [CheckStage.Login] = 400, [CheckStage.ListFolders] = 350,
     };
 
-    /// <summary>The stage at which this mailbox fails, with its code and the server's words; null when it opens.</summary>
+    /// <summary>The stage at which this mailbox fails, with its code and the reason shown; null when it opens.</summary>
     public static (CheckStage Stage, string Code, string Message)? Failure(MailboxEndpoint endpoint, MailboxCredentials credentials)
     {
         string host = endpoint.Host.Trim().ToLowerInvariant();
@@ -28,12 +28,12 @@ internal static class MockWorld
         if (host.StartsWith("down.", StringComparison.Ordinal))
             return (CheckStage.Connect, "CONNECT_FAILED", host + ":" + endpoint.Port + ": connection refused");
         if (endpoint.Auth == AuthKind.MicrosoftOAuth)
-            return credentials.AccessTokenProvider is null ? (CheckStage.Login, "AUTH_FAILED", "A1 NO AUTHENTICATE failed.") : null;
+            return credentials.AccessTokenProvider is null ? (CheckStage.Login, "AUTH_FAILED", "Sign-in refused: no access token.") : null;
         if (credentials.Password == "wrong")
-            return (CheckStage.Login, "AUTH_FAILED", "A1 NO [AUTHENTICATIONFAILED] Invalid credentials");
+            return (CheckStage.Login, "AUTH_FAILED", "Sign-in refused: invalid credentials.");
         string appPassword = (credentials.Password ?? string.Empty).Replace(" ", "");
         if (endpoint.Provider == ProviderKind.Gmail && (appPassword.Length != 16 || !appPassword.All(char.IsAsciiLetter)))
-            return (CheckStage.Login, "AUTH_APP_PASSWORD_REQUIRED", "A1 NO [ALERT] Application-specific password required");
+            return (CheckStage.Login, "AUTH_APP_PASSWORD_REQUIRED", "Sign-in refused: an app password is required.");
         return null;
     }
 
