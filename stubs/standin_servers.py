@@ -19,6 +19,9 @@ CONFIG = {"enabled": 1, "maxPerYear": 5, "quietAfterNagSec": 0, "trialAllowed": 
 
 
 class Handler(BaseHTTPRequestHandler):
+    # Connections stay open between requests, as with the real servers; every answer carries its length.
+    protocol_version = "HTTP/1.1"
+
     def answer(self, status, body, kind="application/json"):
         data = body.encode()
         self.send_response(status)
