@@ -1,11 +1,11 @@
 /*
  * Sends an IMAP APPEND over a raw channel and returns the outcome as a value. ExecuteAsync builds
  * the request line with BuildCommand, which formats the date with FormatInternalDate, and waits
- * past any untagged lines for the server's continuation. It then streams exactly the promised number of bytes from the
- * source and reads lines until the tagged answer arrives. A tagged OK is parsed by ParseAppendUid;
- * any other answer goes through Failure, which classifies the transcript with ClassifyFailure and
- * ThrottleHint. The channel's stream is shared with the caller, so reads take one byte at a time
- * and stop right at each line end.
+ * past any untagged lines for the server's continuation. It then streams exactly the promised
+ * number of bytes from the source and reads lines until the tagged answer arrives. A tagged OK is
+ * parsed by ParseAppendUid; any other answer goes through Failure, which classifies the transcript
+ * with ClassifyFailure and ThrottleHint. The channel's stream is shared with the caller, so reads
+ * take one byte at a time and stop right at each line end.
  */
 using System.Globalization;
 using System.Security.Cryptography;
