@@ -28,7 +28,7 @@ public static class ProductLinks
     public const int ProductId = 104;
 
     /// <summary>
-    /// Upgrade (buy) page; ``id'' is the product id.
+    /// Upgrade (buy) page; "id" is the product id.
     /// </summary>
     public const string BuyUrl = "https://galtetra.com/order/?id=104";
 }

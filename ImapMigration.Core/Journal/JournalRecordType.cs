@@ -1,11 +1,7 @@
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using ImapMigration.Core.Model;
-
 namespace ImapMigration.Core.Journal;
 
 /// <summary>
-/// What a journal line says. ``Unknown'' lets a line of an unrecognized kind be skipped.
+/// What a journal line says. "Unknown" lets a line of an unrecognized kind be skipped.
 /// </summary>
 public enum JournalRecordType
 {
