@@ -17,6 +17,7 @@ using ImapMigration.Core.Model;
 using ImapMigration.Core.Settings;
 using ImapMigration.Core.Storage;
 using ImapMigration.Transport.Auth;
+using ImapMigration.Transport.Common;
 using ImapMigration.Transport.Contracts;
 using PelroDex.Rating;
 
@@ -198,7 +199,7 @@ public sealed class AppCommandRouter : IDisposable
             case "journal.open": return OpenJournal(payload);
 
             default:
-                throw new UiCommandException("UNKNOWN", "unknown command: " + command);
+                throw new UiCommandException(TransportErrorCodes.Unknown, "unknown command: " + command);
         }
     }
 

@@ -24,9 +24,9 @@ public static class UiErrorMapper
             TransportException transport =>
                 new UiCommandException(transport.Code, transport.Message, transport) { HelpUrl = transport.HelpUrl },
             OperationCanceledException => new UiCommandException("CANCELLED", "operation cancelled", error),
-            FileNotFoundException or DirectoryNotFoundException => new UiCommandException("FILE_NOT_FOUND", error.Message, error),
-            UnauthorizedAccessException or IOException => new UiCommandException("FILE_LOCKED", error.Message, error),
-            _ => new UiCommandException("UNKNOWN", error.Message, error),
+            FileNotFoundException or DirectoryNotFoundException => new UiCommandException(TransportErrorCodes.FileNotFound, error.Message, error),
+            UnauthorizedAccessException or IOException => new UiCommandException(TransportErrorCodes.FileLocked, error.Message, error),
+            _ => new UiCommandException(TransportErrorCodes.Unknown, error.Message, error),
         };
     }
 }

@@ -182,7 +182,7 @@ public sealed class PaceRegulator : IDisposable
                 // Each acquire adds one entry, and reaching the limit throws instead of waiting.
                 if (_dayWindow.Count >= _pace.DailyRecipientLimit)
                 {
-                    throw new TransportException("DAILY_LIMIT", $"Daily limit reached: {_pace.DailyRecipientLimit} in the last 24 hours.");
+                    throw new TransportException(TransportErrorCodes.DailyLimit, $"Daily limit reached: {_pace.DailyRecipientLimit} in the last 24 hours.");
                 }
 
                 wait = TimeSpan.Zero;

@@ -57,12 +57,12 @@ public static partial class ImapErrorClassifier
             Has(text, "app password required") ||
             Has(text, "support.google.com/accounts/answer/185833"))
         {
-            return "AUTH_APP_PASSWORD_REQUIRED";
+            return TransportErrorCodes.AuthAppPasswordRequired;
         }
 
         if (AdminConsentAadsts().IsMatch(text))
         {
-            return "AUTH_ADMIN_CONSENT_REQUIRED";
+            return TransportErrorCodes.AuthAdminConsentRequired;
         }
 
         if (Has(text, "not enabled for imap") ||
@@ -71,7 +71,7 @@ public static partial class ImapErrorClassifier
             Has(text, "imap access disabled") ||
             Has(text, "authenticated but not connected"))
         {
-            return "IMAP_DISABLED";
+            return TransportErrorCodes.ImapDisabled;
         }
 
         if (Has(text, "[PRIVACYREQUIRED]") ||
@@ -79,7 +79,7 @@ public static partial class ImapErrorClassifier
             Has(text, "plaintext authentication not allowed") ||
             Has(text, "LOGINDISABLED"))
         {
-            return "TLS_FAILED";
+            return TransportErrorCodes.TlsFailed;
         }
 
         if (Has(text, "[THROTTLED]") ||
@@ -88,7 +88,7 @@ public static partial class ImapErrorClassifier
             Has(text, "too many connections") ||
             Has(text, "too many login"))
         {
-            return "THROTTLED";
+            return TransportErrorCodes.Throttled;
         }
 
         // Generic sign-in failure is tested last, so any more specific group above takes
@@ -100,7 +100,7 @@ public static partial class ImapErrorClassifier
             Has(text, "authentication failed") ||
             Has(text, "login failed"))
         {
-            return "AUTH_FAILED";
+            return TransportErrorCodes.AuthFailed;
         }
 
         return null;
@@ -130,11 +130,11 @@ public static partial class ImapErrorClassifier
         {
             return stage switch
             {
-                CheckStage.Dns => new("DNS_FAILED", "Server name lookup timed out."),
-                CheckStage.Connect => new("CONNECT_FAILED", "The server did not accept the connection in time: wrong port or a firewall."),
-                CheckStage.Tls when security is SslSecurity => new("SERVER_SILENT", "The server accepted the connection but never started the TLS handshake."),
-                CheckStage.Tls => new("TLS_FAILED", "The server sent no plain-text greeting: this port most likely expects SSL/TLS."),
-                _ => new(fromText ?? "CONNECT_FAILED", "The server stopped responding."),
+                CheckStage.Dns => new(TransportErrorCodes.DnsFailed, "Server name lookup timed out."),
+                CheckStage.Connect => new(TransportErrorCodes.ConnectFailed, "The server did not accept the connection in time: wrong port or a firewall."),
+                CheckStage.Tls when security is SslSecurity => new(TransportErrorCodes.ServerSilent, "The server accepted the connection but never started the TLS handshake."),
+                CheckStage.Tls => new(TransportErrorCodes.TlsFailed, "The server sent no plain-text greeting: this port most likely expects SSL/TLS."),
+                _ => new(fromText ?? TransportErrorCodes.ConnectFailed, "The server stopped responding."),
             };
         }
 
@@ -144,14 +144,14 @@ public static partial class ImapErrorClassifier
         // DNS_FAILED during the Dns stage.
         if (socketError is not null && (socketError.SocketErrorCode is System.Net.Sockets.SocketError.HostNotFound or System.Net.Sockets.SocketError.TryAgain or System.Net.Sockets.SocketError.NoRecovery or System.Net.Sockets.SocketError.NoData || stage == CheckStage.Dns))
         {
-            return new("DNS_FAILED", $"Server name cannot be resolved ({socketError.SocketErrorCode}).");
+            return new(TransportErrorCodes.DnsFailed, $"Server name cannot be resolved ({socketError.SocketErrorCode}).");
         }
 
         // Other socket errors during connect put their code in the message, for example
         // ConnectionRefused.
         if (socketError is not null && stage == CheckStage.Connect)
         {
-            return new("CONNECT_FAILED", $"Cannot connect to the server ({socketError.SocketErrorCode}).");
+            return new(TransportErrorCodes.ConnectFailed, $"Cannot connect to the server ({socketError.SocketErrorCode}).");
         }
 
         // Without a matching socket error the stage decides; Dns and Connect always return
@@ -159,48 +159,48 @@ public static partial class ImapErrorClassifier
         switch (stage)
         {
             case CheckStage.Dns:
-                return new("DNS_FAILED", "Server name cannot be resolved.");
+                return new(TransportErrorCodes.DnsFailed, "Server name cannot be resolved.");
             case CheckStage.Connect:
-                return new("CONNECT_FAILED", "Cannot connect to the server.");
+                return new(TransportErrorCodes.ConnectFailed, "Cannot connect to the server.");
             case CheckStage.Tls:
                 // A certificate that Validate rejected is reported before anything the server
                 // said.
                 if (certificate is { Called: true, Accepted: false })
                 {
-                    return new("CERT_INVALID", "The server certificate is not valid: " + certificate.Describe());
+                    return new(TransportErrorCodes.CertificateInvalid, "The server certificate is not valid: " + certificate.Describe());
                 }
 
                 // Any recognised code other than AUTH_FAILED is used as is; an AUTH_FAILED match
                 // falls through to the exception-type checks.
-                if (fromText is not null and not "AUTH_FAILED")
+                if (fromText is not null and not TransportErrorCodes.AuthFailed)
                 {
                     return new(fromText, "The server refused the connection.");
                 }
 
                 if (error is NotSupportedException)
                 {
-                    return new("TLS_FAILED", "The server does not offer STARTTLS on this port.");
+                    return new(TransportErrorCodes.TlsFailed, "The server does not offer STARTTLS on this port.");
                 }
 
                 // The message depends on the security mode: with Ssl it suggests the port expects
                 // STARTTLS or plain text, otherwise it names the handshake after STARTTLS.
                 if (error is SslHandshakeException or System.Security.Authentication.AuthenticationException)
                 {
-                    return new("TLS_FAILED", security is SslSecurity ? "SSL/TLS handshake failed: this port most likely expects STARTTLS or no encryption." : "SSL/TLS handshake failed after STARTTLS.");
+                    return new(TransportErrorCodes.TlsFailed, security is SslSecurity ? "SSL/TLS handshake failed: this port most likely expects STARTTLS or no encryption." : "SSL/TLS handshake failed after STARTTLS.");
                 }
 
                 // A certificate the handshake accepted, or a POP3, SMTP, HTTP or SSH banner, means the
                 // server on this port is not an IMAP server.
                 if (certificate is { Called: true, Accepted: true } || LooksLikeForeignGreeting(serverText))
                 {
-                    return new("CONNECT_FAILED", "The server on this port does not speak IMAP.");
+                    return new(TransportErrorCodes.ConnectFailed, "The server on this port does not speak IMAP.");
                 }
 
-                return new("TLS_FAILED", security is SslSecurity ? "The connection broke during the SSL/TLS handshake." : "The server closed the connection: this port most likely expects SSL/TLS.");
+                return new(TransportErrorCodes.TlsFailed, security is SslSecurity ? "The connection broke during the SSL/TLS handshake." : "The server closed the connection: this port most likely expects SSL/TLS.");
             case CheckStage.Capability:
                 // Server text wins; otherwise connection-type exceptions give CONNECT_FAILED and
                 // anything else gives UNKNOWN.
-                return new(fromText ?? (error is IOException or ImapProtocolException ? "CONNECT_FAILED" : "UNKNOWN"), "The server did not report its capabilities.");
+                return new(fromText ?? (error is IOException or ImapProtocolException ? TransportErrorCodes.ConnectFailed : TransportErrorCodes.Unknown), "The server did not report its capabilities.");
             case CheckStage.Login:
                 // Recognised server text, including AUTH_FAILED, takes precedence over the
                 // exception type.
@@ -211,9 +211,9 @@ public static partial class ImapErrorClassifier
 
                 return error switch
                 {
-                    NotSupportedException => new("AUTH_FAILED", "The server offers no sign-in method this program supports."),
-                    IOException or ImapProtocolException or ServiceNotConnectedException => new("CONNECT_FAILED", "The connection broke during sign-in."),
-                    _ => new("AUTH_FAILED", "Sign-in refused by the server."),
+                    NotSupportedException => new(TransportErrorCodes.AuthFailed, "The server offers no sign-in method this program supports."),
+                    IOException or ImapProtocolException or ServiceNotConnectedException => new(TransportErrorCodes.ConnectFailed, "The connection broke during sign-in."),
+                    _ => new(TransportErrorCodes.AuthFailed, "Sign-in refused by the server."),
                 };
             // Any stage not handled above is treated as folder listing, with the same text-first
             // order as sign-in.
@@ -223,7 +223,7 @@ public static partial class ImapErrorClassifier
                     return new(fromText, "The server refused to list folders.");
                 }
 
-                return error is IOException or ImapProtocolException or ServiceNotConnectedException ? new("CONNECT_FAILED", "The connection broke while listing folders.") : new("UNKNOWN", "The server refused to list folders.");
+                return error is IOException or ImapProtocolException or ServiceNotConnectedException ? new(TransportErrorCodes.ConnectFailed, "The connection broke while listing folders.") : new(TransportErrorCodes.Unknown, "The server refused to list folders.");
         }
     }
 

@@ -293,7 +293,7 @@ public sealed class MailboxConnector : IMailboxConnector
         {
             // Only a plaintext connection with LOGINDISABLED and an empty SASL list stops here; if
             // any SASL mechanism is offered, sign-in is still attempted.
-            throw new TransportException("TLS_FAILED",
+            throw new TransportException(TransportErrorCodes.TlsFailed,
                 "The server refuses sign-in without encryption (LOGINDISABLED): choose SSL/TLS or STARTTLS.", null);
         }
 
@@ -309,11 +309,11 @@ public sealed class MailboxConnector : IMailboxConnector
         // check, while a whitespace-only user name does not.
         if (string.IsNullOrEmpty(credentials.Password))
         {
-            throw new TransportException("AUTH_FAILED", "Password is empty.", null);
+            throw new TransportException(TransportErrorCodes.AuthFailed, "Password is empty.", null);
         }
         if (string.IsNullOrWhiteSpace(endpoint.UserName))
         {
-            throw new TransportException("AUTH_FAILED", "User name is empty.", null);
+            throw new TransportException(TransportErrorCodes.AuthFailed, "User name is empty.", null);
         }
 
         // Prefer SASL PLAIN (RFC 4616) over LOGIN: PLAIN goes in one exchange instead of two.
@@ -341,11 +341,11 @@ public sealed class MailboxConnector : IMailboxConnector
         // opens for a missing provider or an empty mailbox address.
         if (credentials.AccessTokenProvider is null)
         {
-            throw new TransportException("AUTH_FAILED", "Not signed in to a Microsoft account.", null);
+            throw new TransportException(TransportErrorCodes.AuthFailed, "Not signed in to a Microsoft account.", null);
         }
         if (string.IsNullOrWhiteSpace(endpoint.UserName))
         {
-            throw new TransportException("AUTH_FAILED", "Mailbox address is empty.", null);
+            throw new TransportException(TransportErrorCodes.AuthFailed, "Mailbox address is empty.", null);
         }
         try
         {
@@ -354,7 +354,7 @@ public sealed class MailboxConnector : IMailboxConnector
             {
                 // This TransportException is not an MSAL exception, so it passes through the catch
                 // clauses below unchanged.
-                throw new TransportException("AUTH_FAILED", "Microsoft returned an empty access credential.", null);
+                throw new TransportException(TransportErrorCodes.AuthFailed, "Microsoft returned an empty access credential.", null);
             }
             return token;
         }
@@ -371,12 +371,12 @@ public sealed class MailboxConnector : IMailboxConnector
         {
             // Only these two MSAL client error codes count as a cancel; other client errors fall
             // to the generic AUTH_FAILED below.
-            throw new TransportException("AUTH_CANCELLED", ex.Message, ex);
+            throw new TransportException(TransportErrorCodes.AuthCancelled, ex.Message, ex);
         }
         catch (MsalException ex)
         {
             // Every remaining MSAL error becomes AUTH_FAILED with MSAL's message.
-            throw new TransportException("AUTH_FAILED", ex.Message, ex);
+            throw new TransportException(TransportErrorCodes.AuthFailed, ex.Message, ex);
         }
     }
 
@@ -393,16 +393,16 @@ public sealed class MailboxConnector : IMailboxConnector
         // get a link only when a client ID is set.
         url ??= failure.Code switch
         {
-            "AUTH_APP_PASSWORD_REQUIRED" => ProviderCatalog.ForKind(endpoint.Provider)?.AppPasswordHelpUrl
+            TransportErrorCodes.AuthAppPasswordRequired => ProviderCatalog.ForKind(endpoint.Provider)?.AppPasswordHelpUrl
                   ?? "https://support.google.com/accounts/answer/185833",
-            "AUTH_ADMIN_CONSENT_REQUIRED" when !string.IsNullOrWhiteSpace(_options.MicrosoftClientId) =>
+            TransportErrorCodes.AuthAdminConsentRequired when !string.IsNullOrWhiteSpace(_options.MicrosoftClientId) =>
                 AadErrorParser.BuildAdminConsentUrl(_options.MicrosoftClientId!, AadErrorParser.TenantHintFromAddress(endpoint.UserName)),
             _ => null
         };
 
         // The consent link always points at the mailbox's own tenant, even when an
         // earlier link came with the failure.
-        if (failure.Code == "AUTH_ADMIN_CONSENT_REQUIRED" && !string.IsNullOrWhiteSpace(_options.MicrosoftClientId))
+        if (failure.Code == TransportErrorCodes.AuthAdminConsentRequired && !string.IsNullOrWhiteSpace(_options.MicrosoftClientId))
         {
             url = AadErrorParser.BuildAdminConsentUrl(_options.MicrosoftClientId!, AadErrorParser.TenantHintFromAddress(endpoint.UserName));
         }

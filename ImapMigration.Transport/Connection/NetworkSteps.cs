@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using ImapMigration.Core.Model;
+using ImapMigration.Transport.Common;
 
 namespace ImapMigration.Transport.Connection;
 
@@ -25,7 +26,7 @@ internal static class NetworkSteps
         // spaces fails here with DNS_FAILED instead of reaching the resolver.
         var host = endpoint.Host?.Trim() ?? string.Empty;
         if (host.Length == 0)
-            throw new StageFailureException(CheckStage.Dns, "DNS_FAILED",
+            throw new StageFailureException(CheckStage.Dns, TransportErrorCodes.DnsFailed,
                 "Server name is empty.", null);
 
         if (IPAddress.TryParse(host, out var literal))
@@ -50,7 +51,7 @@ internal static class NetworkSteps
             .OrderBy(a => a.AddressFamily == AddressFamily.InterNetwork ? 0 : 1)
             .ToArray();
         if (ordered.Length == 0)
-            throw new StageFailureException(CheckStage.Dns, "DNS_FAILED",
+            throw new StageFailureException(CheckStage.Dns, TransportErrorCodes.DnsFailed,
                 "Server name has no IP address.", $"{host}: no A/AAAA records");
 
         return (ordered, $"{host} -> " + string.Join(", ", ordered.Select(a => a.ToString())));
@@ -65,7 +66,7 @@ internal static class NetworkSteps
         // Checked before any socket is created, so 0, negative ports and anything from 65536 up
         // never reach the network.
         if (endpoint.Port is <= 0 or > 65535)
-            throw new StageFailureException(CheckStage.Connect, "CONNECT_FAILED",
+            throw new StageFailureException(CheckStage.Connect, TransportErrorCodes.ConnectFailed,
                 "Port must be between 1 and 65535.", $"port {endpoint.Port}");
 
         StageFailureException? last = null;
@@ -111,7 +112,7 @@ internal static class NetworkSteps
         // With an empty address array the loop never runs and last stays null, so a generic
         // CONNECT_FAILED with an empty raw detail is thrown.
         throw last as StageFailureException ?? new StageFailureException(
-            CheckStage.Connect, "CONNECT_FAILED", "Cannot connect to the server.", lastRaw);
+            CheckStage.Connect, TransportErrorCodes.ConnectFailed, "Cannot connect to the server.", lastRaw);
     }
 
     /// <summary>Bounds one stage by its own timeout and turns failures into

@@ -102,7 +102,7 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
                         // AUTH_FAILED; both of those fall back to CONNECT_FAILED.
                         var greetingCode = ImapErrorClassifier.FromServerText(greeting);
                         throw new StageFailureException(CheckStage.Tls,
-                            greetingCode is not null and not "AUTH_FAILED" ? greetingCode : "CONNECT_FAILED",
+                            greetingCode is not null and not TransportErrorCodes.AuthFailed ? greetingCode : TransportErrorCodes.ConnectFailed,
                             "The server did not greet as an IMAP server.",
                             ImapErrorClassifier.Tidy(greeting, 600));
                     }
@@ -117,7 +117,7 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
                         // The last line read is the tagged reply; anything other than "S0 OK"
                         // counts as a refusal.
                         if (!IsTaggedOk(reply[^1], StartTlsTag))
-                            throw new StageFailureException(CheckStage.Tls, "TLS_FAILED",
+                            throw new StageFailureException(CheckStage.Tls, TransportErrorCodes.TlsFailed,
                                 "The server refused STARTTLS.",
                                 ImapErrorClassifier.Tidy(string.Join("\r\n", reply), 600));
                         // The same plain stream is upgraded in place after the OK.
@@ -188,7 +188,7 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
         CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(endpoint.UserName))
-            throw new TransportException("AUTH_FAILED", "User name is empty.");
+            throw new TransportException(TransportErrorCodes.AuthFailed, "User name is empty.");
 
         if (endpoint.Auth == AuthKind.MicrosoftOAuth)
         {
@@ -225,7 +225,7 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
         }
 
         if (string.IsNullOrEmpty(credentials.Password))
-            throw new TransportException("AUTH_FAILED", "Password is empty.");
+            throw new TransportException(TransportErrorCodes.AuthFailed, "Password is empty.");
 
         // Synchronising literals let the user name and password travel without being quoted by us.
         var loginTag = NextTag();
@@ -274,7 +274,7 @@ internal sealed class RawImapChannel : IRawImapChannel, IAsyncDisposable
     private static void EnsureOk(string tagged, string tag, System.Text.StringBuilder serverLines)
     {
         if (IsTaggedOk(tagged, tag)) return;
-        var code = ImapErrorClassifier.FromServerText(serverLines.ToString()) ?? "AUTH_FAILED";
+        var code = ImapErrorClassifier.FromServerText(serverLines.ToString()) ?? TransportErrorCodes.AuthFailed;
         throw new TransportException(code, "Sign-in refused by the server.");
     }
 

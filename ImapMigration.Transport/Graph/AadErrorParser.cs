@@ -89,7 +89,7 @@ public static partial class AadErrorParser {
         // The checks run in a fixed order. For example, with codes 65004 and 65001 both present
         // the result is AUTH_ADMIN_CONSENT_REQUIRED, because the consent codes are tested first.
         if (codes.Contains(AdminConsentRequired) || codes.Contains(AdminConsentBlocked) || codes.Contains(AppNotAuthorizedInTenant)) {
-            return new TransportException("AUTH_ADMIN_CONSENT_REQUIRED", text, inner) {
+            return new TransportException(TransportErrorCodes.AuthAdminConsentRequired, text, inner) {
                 // the link leads straight to the admin consent page of the given tenant, or of `common`.
                 HelpUrl = BuildAdminConsentUrl(clientId, tenantIdOrDomain),
             };
@@ -97,13 +97,13 @@ public static partial class AadErrorParser {
         if (codes.Contains(RegistrationNotFound) || codes.Contains(ApplicationNotFoundInDirectory)) {
             // A registration missing from the tenant is still AUTH_FAILED; only the Detail value
             // sets it apart.
-            return new TransportException("AUTH_FAILED", text, inner) { Detail = "REGISTRATION_DEAD" };
+            return new TransportException(TransportErrorCodes.AuthFailed, text, inner) { Detail = TransportDetailCodes.RegistrationDead };
         }
         if (codes.Contains(UserDeclinedConsent)) {
-            return new TransportException("AUTH_CANCELLED", text, inner);
+            return new TransportException(TransportErrorCodes.AuthCancelled, text, inner);
         }
         // Any other code, or no code at all, gives plain AUTH_FAILED.
-        return new TransportException("AUTH_FAILED", text, inner);
+        return new TransportException(TransportErrorCodes.AuthFailed, text, inner);
     }
 
     /// <summary>The link of the administrator for giving consent to our application in the tenant directory.</summary>

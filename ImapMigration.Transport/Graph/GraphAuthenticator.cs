@@ -148,7 +148,7 @@ public sealed class GraphAuthenticator : IGraphAccessProvider {
     public async Task<string> AcquireAsync(CancellationToken cancellationToken = default) {
         // This is checked before the gate, so a caller that never signed in fails without waiting.
         if (account is null) {
-            throw new TransportException("AUTH_FAILED", "Not signed in to a Microsoft account.");
+            throw new TransportException(TransportErrorCodes.AuthFailed, "Not signed in to a Microsoft account.");
         }
         // Waiting for the gate honours cancellation. Because the try block starts only after the
         // wait succeeds, the release in finally never runs for a wait that was cancelled.
@@ -168,14 +168,14 @@ public sealed class GraphAuthenticator : IGraphAccessProvider {
     private TransportException Translate(MsalException error, string? account) {
         // Both MSAL cancel codes map to AUTH_CANCELLED before any AADSTS parsing takes place.
         if (error is MsalClientException { ErrorCode: "authentication_canceled" or "user_canceled" }) {
-            return new TransportException("AUTH_CANCELLED", error.Message, error);
+            return new TransportException(TransportErrorCodes.AuthCancelled, error.Message, error);
         }
         // AADSTS65001/90094/90099 — consent required or tenant administrator consent needed.
         var converted = AadErrorParser.Classify(responseBody: (error as MsalServiceException)?.ResponseBody, message: error.Message, clientId: options.ClientId, tenantIdOrDomain: AadErrorParser.TenantHintFromAddress(account), error);
         // For the consent case, a new exception is built with the same code and message, and its
         // HelpUrl comes from AadErrorParser.BuildAdminConsentUrl instead of the one Classify attached. Every
         // other result passes through unchanged.
-        return converted.Code is not "AUTH_ADMIN_CONSENT_REQUIRED"
+        return converted.Code is not TransportErrorCodes.AuthAdminConsentRequired
             ? converted
             : new TransportException(converted.Code, converted.Message, error) {
                 // with a tenant in the hand — a link leading straight there, otherwise to `common`.
@@ -224,11 +224,11 @@ public sealed class GraphOptions {
     public void Validate() {
         // Guid.Empty is refused here, as is any text that does not parse as a GUID.
         if (string.IsNullOrWhiteSpace(ClientId) || !Guid.TryParse(ClientId, out var id) || id == Guid.Empty) {
-            throw new TransportException("AUTH_FAILED",
+            throw new TransportException(TransportErrorCodes.AuthFailed,
                 "Microsoft sign-in client id is not set: a non-empty GUID of the Entra ID app registration is expected. Sign-in in this build cannot work.");
         }
         if (Scopes.Count == 0) {
-            throw new TransportException("AUTH_FAILED", "Microsoft sign-in scopes list is empty.");
+            throw new TransportException(TransportErrorCodes.AuthFailed, "Microsoft sign-in scopes list is empty.");
         }
     }
 }

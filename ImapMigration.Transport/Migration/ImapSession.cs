@@ -279,8 +279,8 @@ internal sealed class ImapSession : IAsyncDisposable
         if (error is OperationCanceledException) return !userToken.IsCancellationRequested;
 
         // Only these connector codes are retried; any other TransportException code returns false.
-        if (error is TransportException te) return te.Code is "CONNECT_FAILED" or "DNS_FAILED" or "TLS_FAILED"
-            or "SERVER_SILENT" or "CONNECTION_LOST";
+        if (error is TransportException te) return te.Code is TransportErrorCodes.ConnectFailed or TransportErrorCodes.DnsFailed or TransportErrorCodes.TlsFailed
+            or TransportErrorCodes.ServerSilent or TransportErrorCodes.ConnectionLost;
 
         if (error is IOException or ImapProtocolException or ServiceNotConnectedException or SocketException
             or TimeoutException)

@@ -81,14 +81,14 @@ public sealed class MigrationEngine : IMigrationEngine
         {
             // A missing source folder aborts the whole plan here, whereas RunAsync fails only that
             // folder.
-            throw new TransportException("UNKNOWN", $"Source folder not found: {ex.FolderName}", ex);
+            throw new TransportException(TransportErrorCodes.Unknown, $"Source folder not found: {ex.FolderName}", ex);
         }
         catch (Exception ex) when (ImapSession.IsTransient(ex, ct) && ex is not TransportException)
         {
             // There is no reconnect while planning, so any transient failure becomes
             // CONNECTION_LOST. A TransportException is kept out of this filter and passes through
             // with its own code.
-            throw new TransportException("CONNECTION_LOST", "Connection lost while counting letters.", ex);
+            throw new TransportException(TransportErrorCodes.ConnectionLost, "Connection lost while counting letters.", ex);
         }
         finally
         {
@@ -132,10 +132,10 @@ public sealed class MigrationEngine : IMigrationEngine
             // paths. A journal opened before the failure is closed again.
             journal?.Dispose();
             AppLog.Write(LogLevel.Error, $"Migration journal cannot be written: {journalPath}", ex);
-            tracker.LastErrorCode = "JOURNAL_WRITE_FAILED";
+            tracker.LastErrorCode = TransportErrorCodes.JournalWriteFailed;
             tracker.SetPhase(MigrationPhase.Done, folder: null);
             return new MigrationSummary(MigrationOutcome.Failed, tracker.Totals, 0, journalPath, reportPath,
-                "JOURNAL_WRITE_FAILED");
+                TransportErrorCodes.JournalWriteFailed);
         }
 
         var selected = request.Folders.Where(f => f.Selected).ToList();
@@ -230,7 +230,7 @@ public sealed class MigrationEngine : IMigrationEngine
             {
                 AppLog.Write(LogLevel.Error, "Migration journal write failed, run stopped.", ex);
                 outcome = MigrationOutcome.Failed;
-                error = "JOURNAL_WRITE_FAILED";
+                error = TransportErrorCodes.JournalWriteFailed;
             }
             catch (TransportException ex)
             {
@@ -242,13 +242,13 @@ public sealed class MigrationEngine : IMigrationEngine
             catch (Exception ex) when (ImapSession.IsTransient(ex, ct))
             {
                 outcome = MigrationOutcome.Failed;
-                error = "CONNECTION_LOST";
+                error = TransportErrorCodes.ConnectionLost;
             }
             catch (Exception ex)
             {
                 AppLog.Write(LogLevel.Error, "Migration failed unexpectedly.", ex);
                 outcome = MigrationOutcome.Failed;
-                error = "UNKNOWN";
+                error = TransportErrorCodes.Unknown;
             }
 
             // A folder still marked Running was cut off by a run-ending exception. It returns to
@@ -271,7 +271,7 @@ public sealed class MigrationEngine : IMigrationEngine
             {
                 AppLog.Write(LogLevel.Error, "Migration journal could not be closed.", ex);
                 outcome = MigrationOutcome.Failed;
-                error ??= "JOURNAL_WRITE_FAILED";
+                error ??= TransportErrorCodes.JournalWriteFailed;
             }
         }
         finally
@@ -491,7 +491,7 @@ public sealed class MigrationEngine : IMigrationEngine
         }
         catch (FolderNotFoundException ex)
         {
-            throw new FolderFailureException("UNKNOWN", "Source folder not found.", ex);
+            throw new FolderFailureException(TransportErrorCodes.Unknown, "Source folder not found.", ex);
         }
     }
 
@@ -604,9 +604,9 @@ public sealed class MigrationEngine : IMigrationEngine
         var reason = string.Create(CultureInfo.InvariantCulture, $"connection dropped {drops} times on this letter");
         context.Journal.WriteSkipped(run.Map.Source, validity, uid, "REJECTED", reason);
         run.Counters.Errors++;
-        context.Tracker.LastErrorCode = "CONNECTION_LOST";
+        context.Tracker.LastErrorCode = TransportErrorCodes.ConnectionLost;
         context.Tracker.Item(new MigrationItem(run.Map.Source, uid, MessageKeys.SubjectOf(summary), summary.Size ?? 0,
-            ItemResult.Failed, "CONNECTION_LOST", reason));
+            ItemResult.Failed, TransportErrorCodes.ConnectionLost, reason));
         AppLog.Warn($"Folder {run.Label}: gave up on uid {uid} ({summary.Size ?? 0} bytes) after {drops} drops, moving on.");
     }
 
@@ -675,8 +675,8 @@ public sealed class MigrationEngine : IMigrationEngine
             journal.WriteSkipped(sourceName, validity, uid, "TOO_LARGE",
                 string.Create(CultureInfo.InvariantCulture, $"{size} bytes > APPENDLIMIT {appendLimit.Value}"));
             counters.SkippedTooLarge++;
-            tracker.LastErrorCode = "MESSAGE_TOO_LARGE";
-            Item(ItemResult.TooLarge, size, "MESSAGE_TOO_LARGE", null);
+            tracker.LastErrorCode = TransportErrorCodes.MessageTooLarge;
+            Item(ItemResult.TooLarge, size, TransportErrorCodes.MessageTooLarge, null);
             return;
         }
 
@@ -716,8 +716,8 @@ public sealed class MigrationEngine : IMigrationEngine
                     journal.WriteSkipped(sourceName, validity, uid, "REJECTED", "FETCH: " + ex.ResponseText);
                     AppLog.Warn($"Source refused FETCH of uid {uid} ({size} bytes): {ex.ResponseText}");
                     counters.Errors++;
-                    tracker.LastErrorCode = "APPEND_REJECTED";
-                    Item(ItemResult.Failed, size, "APPEND_REJECTED", ex.ResponseText);
+                    tracker.LastErrorCode = TransportErrorCodes.AppendRejected;
+                    Item(ItemResult.Failed, size, TransportErrorCodes.AppendRejected, ex.ResponseText);
                     return;
                 }
 
@@ -791,7 +791,7 @@ public sealed class MigrationEngine : IMigrationEngine
                 // minimum and a 60 s maximum the pauses are 5, 10, 20, 40 and then 60 s.
                 var pause = TimeSpan.FromTicks((long)Math.Min(_options.ThrottleMaxPause.Ticks, _options.ThrottleMinPause.Ticks * Math.Pow(2, throttleRetries - 1)));
                 AppLog.Write(LogLevel.Warn, $"Target throttled APPEND, pausing {pause.TotalSeconds:F0}s: {result.TaggedResponse}");
-                tracker.LastErrorCode = "THROTTLED";
+                tracker.LastErrorCode = TransportErrorCodes.Throttled;
                 tracker.SetPhase(MigrationPhase.Throttled, sourceName);
                 context.Pace.ApplyServerBackoff(pause);
                 continue;
@@ -799,13 +799,13 @@ public sealed class MigrationEngine : IMigrationEngine
 
             // Once its retries are used up, a throttled result falls through to here and is
             // journaled like any other failure.
-            if (result.ErrorCode == "MESSAGE_TOO_LARGE")
+            if (result.ErrorCode == TransportErrorCodes.MessageTooLarge)
             {
                 journal.WriteSkipped(sourceName, validity, uid, "TOO_LARGE", result.TaggedResponse);
                 AppLog.Warn($"Target refused uid {uid} as too large ({size} bytes): {result.TaggedResponse}");
                 counters.SkippedTooLarge++;
-                tracker.LastErrorCode = "MESSAGE_TOO_LARGE";
-                Item(ItemResult.TooLarge, size, "MESSAGE_TOO_LARGE", result.TaggedResponse);
+                tracker.LastErrorCode = TransportErrorCodes.MessageTooLarge;
+                Item(ItemResult.TooLarge, size, TransportErrorCodes.MessageTooLarge, result.TaggedResponse);
                 return;
             }
 
@@ -813,7 +813,7 @@ public sealed class MigrationEngine : IMigrationEngine
             AppLog.Warn($"Target rejected uid {uid} ({size} bytes): {result.TaggedResponse}");
             counters.Errors++;
             // A failure without its own error code is reported as APPEND_REJECTED.
-            tracker.LastErrorCode = result.ErrorCode ?? "APPEND_REJECTED";
+            tracker.LastErrorCode = result.ErrorCode ?? TransportErrorCodes.AppendRejected;
             Item(ItemResult.Rejected, size, tracker.LastErrorCode, result.TaggedResponse);
             return;
         }
@@ -883,8 +883,8 @@ public sealed class MigrationEngine : IMigrationEngine
                     attempt++;
                     if (attempt > delays.Count)
                     {
-                        tracker.LastErrorCode = "CONNECTION_LOST";
-                        throw new TransportException("CONNECTION_LOST", $"Connection lost after {delays.Count} reconnect attempts.", last);
+                        tracker.LastErrorCode = TransportErrorCodes.ConnectionLost;
+                        throw new TransportException(TransportErrorCodes.ConnectionLost, $"Connection lost after {delays.Count} reconnect attempts.", last);
                     }
                     tracker.ReconnectAttempt = attempt;
                     tracker.SetPhase(MigrationPhase.Reconnecting, folder: null);
@@ -986,7 +986,7 @@ public sealed class MigrationEngine : IMigrationEngine
         {
             // Another session created it between the check and the create.
             try { return await client.GetFolderAsync(fullName, ct).ConfigureAwait(false); } catch (FolderNotFoundException) { }
-            throw new FolderFailureException("FOLDER_CREATE_FAILED", $"The target server refused to create the folder: {ex.ResponseText}", ex);
+            throw new FolderFailureException(TransportErrorCodes.FolderCreateFailed, $"The target server refused to create the folder: {ex.ResponseText}", ex);
         }
     }
 

@@ -10,6 +10,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using ImapMigration.Transport.Common;
 using ImapMigration.Transport.Contracts;
 
 namespace ImapMigration.Transport.Migration;
@@ -171,13 +172,13 @@ public static class RawAppendCommand {
         // The throttle check runs first, so a text such as "[OVERQUOTA] size limit" ends up
         // THROTTLED and retryable, not MESSAGE_TOO_LARGE.
         if (ThrottleHint.Looks(text)) {
-            return ("THROTTLED", true);
+            return (TransportErrorCodes.Throttled, true);
         }
         // Size refusals are found by the [TOOBIG] code or by plain phrases, ignoring case. A text
         // matching neither list, including a null response, becomes APPEND_REJECTED.
         return text.Contains("[TOOBIG]", StringComparison.OrdinalIgnoreCase) || text.Contains("too large", StringComparison.OrdinalIgnoreCase) || text.Contains("too big", StringComparison.OrdinalIgnoreCase) || text.Contains("maximum size", StringComparison.OrdinalIgnoreCase) || text.Contains("message size", StringComparison.OrdinalIgnoreCase) || text.Contains("size limit", StringComparison.OrdinalIgnoreCase)
-            ? ("MESSAGE_TOO_LARGE", false) // it does not help to retry
-            : ("APPEND_REJECTED", false);
+            ? (TransportErrorCodes.MessageTooLarge, false) // it does not help to retry
+            : (TransportErrorCodes.AppendRejected, false);
     }
 
     private static RawAppendResult Failure(string tagged, string transcript, long written) {

@@ -28,7 +28,7 @@ public sealed class MockMailboxBrowser : IMailboxBrowser
             // UiErrorMapper passes it on to the UI.
             throw new TransportException(failure.Code, failure.Message)
             {
-                HelpUrl = failure.Code == "AUTH_APP_PASSWORD_REQUIRED"
+                HelpUrl = failure.Code == TransportErrorCodes.AuthAppPasswordRequired
                     ? "https://support.google.com/accounts/answer/185833"
                     : null,
             };

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ImapMigration.Core.Model;
+using ImapMigration.Transport.Common;
 using ImapMigration.Transport.Contracts;
 
 namespace ImapMigration.Transport.Bridge.Mocks;
@@ -103,8 +104,8 @@ public sealed class MockMailboxConnector : IMailboxConnector
     /// itself rather than placed in a returned task.
     /// </summary>
     public Task<MailKit.Net.Imap.ImapClient> ConnectAsync(MailboxEndpoint endpoint, MailboxCredentials credentials, CancellationToken ct)
-        => throw new ImapMigration.Transport.Common.TransportException("UNKNOWN", "mock connector does not open real IMAP connections", null);
+        => throw new TransportException(TransportErrorCodes.Unknown, "mock connector does not open real IMAP connections", null);
 
     public Task<IRawImapChannel> ConnectRawAsync(MailboxEndpoint endpoint, MailboxCredentials credentials, CancellationToken ct)
-        => throw new ImapMigration.Transport.Common.TransportException("UNKNOWN", "mock connector does not open real IMAP connections", null);
+        => throw new TransportException(TransportErrorCodes.Unknown, "mock connector does not open real IMAP connections", null);
 }

@@ -32,14 +32,14 @@ public sealed class MockMicrosoftSignIn : IMicrosoftSignIn
         // consent page for that tenant.
         if (hint.EndsWith("@contoso-locked.com", StringComparison.OrdinalIgnoreCase))
             throw new TransportException(
-                "AUTH_ADMIN_CONSENT_REQUIRED",
+                TransportErrorCodes.AuthAdminConsentRequired,
                 "AADSTS65001: The user or administrator has not consented to use the application.",
                 null)
                 {
                     HelpUrl = AadErrorParser.BuildAdminConsentUrl(App.MockClientId, "contoso-locked.com", "https://login.microsoftonline.com/common/oauth2/nativeclient"),
                 };
         if (hint.Equals("cancel@outlook.com", StringComparison.OrdinalIgnoreCase))
-            throw new TransportException("AUTH_CANCELLED", "the sign-in window was closed", null);
+            throw new TransportException(TransportErrorCodes.AuthCancelled, "the sign-in window was closed", null);
         // With no hint the default account name is used. The token provider ignores its argument.
         return new MicrosoftSignInResult(
             hint.Length == 0 ? "user@outlook.com" : hint,

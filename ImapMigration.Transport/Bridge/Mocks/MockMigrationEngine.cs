@@ -9,6 +9,7 @@
  */
 using ImapMigration.Core.Model;
 using ImapMigration.Core.Storage;
+using ImapMigration.Transport.Common;
 using ImapMigration.Transport.Contracts;
 using System.Runtime.InteropServices;
 
@@ -124,7 +125,7 @@ public sealed class MockMigrationEngine : IMigrationEngine
                 if (!reconnectShown && totalPlanned > 40 && totalProcessed > totalPlanned / 5)
                 {
                     reconnectShown = true;
-                    lastErrorCode = "CONNECTION_LOST";
+                    lastErrorCode = TransportErrorCodes.ConnectionLost;
                     Report(progress, plans, states, MigrationPhase.Reconnecting, folder.Source,
                         Eta(started, totalProcessed, totalPlanned), 1, lastErrorCode);
                     // The error code is cleared after the pause, so only the Reconnecting snapshot
@@ -253,9 +254,9 @@ public sealed class MockMigrationEngine : IMigrationEngine
             {
                 state.Errors++;
                 state.SkippedTooLarge++;
-                lastErrorCode = "MESSAGE_TOO_LARGE";
+                lastErrorCode = TransportErrorCodes.MessageTooLarge;
                 _recent.Add(new MigrationItem(folder.Source, id, "Re: Смета на ремонт",
-                    40_265_318, ItemResult.TooLarge, "MESSAGE_TOO_LARGE",
+                    40_265_318, ItemResult.TooLarge, TransportErrorCodes.MessageTooLarge,
                     "552 5.3.4 Message size exceeds fixed limit (35 MB)"));
                 continue;
             }

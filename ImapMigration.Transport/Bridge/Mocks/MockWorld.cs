@@ -8,6 +8,7 @@
  *   - Gmail, Microsoft and other hosts each get their own typical folder tree.
  */
 using ImapMigration.Core.Model;
+using ImapMigration.Transport.Common;
 
 namespace ImapMigration.Transport.Bridge.Mocks;
 
@@ -24,16 +25,16 @@ internal static class MockWorld
     {
         string host = endpoint.Host.Trim().ToLowerInvariant();
         if (host.EndsWith(".invalid", StringComparison.Ordinal))
-            return (CheckStage.Dns, "DNS_FAILED", host + ": no such host");
+            return (CheckStage.Dns, TransportErrorCodes.DnsFailed, host + ": no such host");
         if (host.StartsWith("down.", StringComparison.Ordinal))
-            return (CheckStage.Connect, "CONNECT_FAILED", host + ":" + endpoint.Port + ": connection refused");
+            return (CheckStage.Connect, TransportErrorCodes.ConnectFailed, host + ":" + endpoint.Port + ": connection refused");
         if (endpoint.Auth == AuthKind.MicrosoftOAuth)
-            return credentials.AccessTokenProvider is null ? (CheckStage.Login, "AUTH_FAILED", "Sign-in refused: no access token.") : null;
+            return credentials.AccessTokenProvider is null ? (CheckStage.Login, TransportErrorCodes.AuthFailed, "Sign-in refused: no access token.") : null;
         if (credentials.Password == "wrong")
-            return (CheckStage.Login, "AUTH_FAILED", "Sign-in refused: invalid credentials.");
+            return (CheckStage.Login, TransportErrorCodes.AuthFailed, "Sign-in refused: invalid credentials.");
         string appPassword = (credentials.Password ?? string.Empty).Replace(" ", "");
         if (endpoint.Provider == ProviderKind.Gmail && (appPassword.Length != 16 || !appPassword.All(char.IsAsciiLetter)))
-            return (CheckStage.Login, "AUTH_APP_PASSWORD_REQUIRED", "Sign-in refused: an app password is required.");
+            return (CheckStage.Login, TransportErrorCodes.AuthAppPasswordRequired, "Sign-in refused: an app password is required.");
         return null;
     }
 
