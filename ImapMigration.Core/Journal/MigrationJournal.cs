@@ -534,7 +534,7 @@ public sealed partial class MigrationJournal : IDisposable
         int lastCompleted = -1;
         for (int i = records.Count - 1; i >= 0; i--)
         {
-            if (records[i].Type == JournalRecordType.SessionEnd && records[i].Outcome == "completed")
+            if (records[i].Type == JournalRecordType.SessionEnd && records[i].Outcome == JournalOutcomes.Completed)
             {
                 lastCompleted = i;
                 break;

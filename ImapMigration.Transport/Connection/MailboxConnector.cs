@@ -394,7 +394,7 @@ public sealed class MailboxConnector : IMailboxConnector
         url ??= failure.Code switch
         {
             TransportErrorCodes.AuthAppPasswordRequired => ProviderCatalog.ForKind(endpoint.Provider)?.AppPasswordHelpUrl
-                  ?? "https://support.google.com/accounts/answer/185833",
+                  ?? ProviderCatalog.GmailAppPasswordUrl,
             TransportErrorCodes.AuthAdminConsentRequired when !string.IsNullOrWhiteSpace(_options.MicrosoftClientId) =>
                 AadErrorParser.BuildAdminConsentUrl(_options.MicrosoftClientId!, AadErrorParser.TenantHintFromAddress(endpoint.UserName)),
             _ => null

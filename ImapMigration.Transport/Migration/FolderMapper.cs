@@ -48,8 +48,8 @@ public sealed class FolderMapper : IFolderMapper
             // The role note comes first, then the virtual-folder note, and "WILL_BE_CREATED"
             // applies only when no counterpart was found.
             var note = FolderRoles.NoteFor(folder.Role)
-                       ?? (folder.IsGmailVirtual ? "GMAIL_VIRTUAL_FOLDER" : null)
-                       ?? (matched ? null : "WILL_BE_CREATED");
+                       ?? (folder.IsGmailVirtual ? FolderNoteCodes.GmailVirtualFolder : null)
+                       ?? (matched ? null : FolderNoteCodes.WillBeCreated);
 
             result.Add(new FolderMapping(folder.FullName, name, matched, selected, note));
         }

@@ -83,8 +83,8 @@ public static class FolderRoles
     /// </summary>
     public static string? NoteFor(FolderRole role) => role switch
     {
-        FolderRole.All => "GMAIL_ALL_MAIL_DUPLICATES",
-        FolderRole.Important or FolderRole.Flagged => "GMAIL_VIRTUAL_FOLDER",
+        FolderRole.All => FolderNoteCodes.GmailAllMailDuplicates,
+        FolderRole.Important or FolderRole.Flagged => FolderNoteCodes.GmailVirtualFolder,
         _ => null,
     };
 

@@ -262,9 +262,9 @@ public sealed class MigrationEngine : IMigrationEngine
                 // succeeded.
                 journal.WriteSessionEnd(outcome switch
                 {
-                    MigrationOutcome.Completed => "completed",
-                    MigrationOutcome.Stopped => "stopped",
-                    _ => "failed"
+                    MigrationOutcome.Completed => JournalOutcomes.Completed,
+                    MigrationOutcome.Stopped => JournalOutcomes.Stopped,
+                    _ => JournalOutcomes.Failed
                 }, error);
             }
             catch (JournalWriteException ex)
@@ -602,7 +602,7 @@ public sealed class MigrationEngine : IMigrationEngine
     {
         var uid = summary.UniqueId.Id;
         var reason = string.Create(CultureInfo.InvariantCulture, $"connection dropped {drops} times on this letter");
-        context.Journal.WriteSkipped(run.Map.Source, validity, uid, "REJECTED", reason);
+        context.Journal.WriteSkipped(run.Map.Source, validity, uid, JournalSkipReasons.Rejected, reason);
         run.Counters.Errors++;
         context.Tracker.LastErrorCode = TransportErrorCodes.ConnectionLost;
         context.Tracker.Item(new MigrationItem(run.Map.Source, uid, MessageKeys.SubjectOf(summary), summary.Size ?? 0,
@@ -662,7 +662,7 @@ public sealed class MigrationEngine : IMigrationEngine
 
         if (exists)
         {
-            journal.WriteSkipped(sourceName, validity, uid, "EXISTS", null);
+            journal.WriteSkipped(sourceName, validity, uid, JournalSkipReasons.Exists, null);
             counters.SkippedExisting++;
             Item(ItemResult.Exists, size, null, null);
             return;
@@ -672,7 +672,7 @@ public sealed class MigrationEngine : IMigrationEngine
         // fetched. A null or zero limit, or an unknown size counted as 0, never skips here.
         if (appendLimit is > 0 && size > appendLimit.Value)
         {
-            journal.WriteSkipped(sourceName, validity, uid, "TOO_LARGE",
+            journal.WriteSkipped(sourceName, validity, uid, JournalSkipReasons.TooLarge,
                 string.Create(CultureInfo.InvariantCulture, $"{size} bytes > APPENDLIMIT {appendLimit.Value}"));
             counters.SkippedTooLarge++;
             tracker.LastErrorCode = TransportErrorCodes.MessageTooLarge;
@@ -713,7 +713,7 @@ public sealed class MigrationEngine : IMigrationEngine
                 }
                 catch (ImapCommandException ex)
                 {
-                    journal.WriteSkipped(sourceName, validity, uid, "REJECTED", "FETCH: " + ex.ResponseText);
+                    journal.WriteSkipped(sourceName, validity, uid, JournalSkipReasons.Rejected, "FETCH: " + ex.ResponseText);
                     AppLog.Warn($"Source refused FETCH of uid {uid} ({size} bytes): {ex.ResponseText}");
                     counters.Errors++;
                     tracker.LastErrorCode = TransportErrorCodes.AppendRejected;
@@ -801,7 +801,7 @@ public sealed class MigrationEngine : IMigrationEngine
             // journaled like any other failure.
             if (result.ErrorCode == TransportErrorCodes.MessageTooLarge)
             {
-                journal.WriteSkipped(sourceName, validity, uid, "TOO_LARGE", result.TaggedResponse);
+                journal.WriteSkipped(sourceName, validity, uid, JournalSkipReasons.TooLarge, result.TaggedResponse);
                 AppLog.Warn($"Target refused uid {uid} as too large ({size} bytes): {result.TaggedResponse}");
                 counters.SkippedTooLarge++;
                 tracker.LastErrorCode = TransportErrorCodes.MessageTooLarge;
@@ -809,7 +809,7 @@ public sealed class MigrationEngine : IMigrationEngine
                 return;
             }
 
-            journal.WriteSkipped(sourceName, validity, uid, "REJECTED", result.TaggedResponse);
+            journal.WriteSkipped(sourceName, validity, uid, JournalSkipReasons.Rejected, result.TaggedResponse);
             AppLog.Warn($"Target rejected uid {uid} ({size} bytes): {result.TaggedResponse}");
             counters.Errors++;
             // A failure without its own error code is reported as APPEND_REJECTED.

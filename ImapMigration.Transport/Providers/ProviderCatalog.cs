@@ -38,7 +38,7 @@ public sealed class ProviderCatalog : IProviderCatalog
     public static readonly ProviderPreset Gmail = new(
         ProviderKind.Gmail, GmailId, "Gmail", "imap.gmail.com", 993,
         SecurityMode.SslTls, AuthKind.Password,
-        GmailAppPasswordUrl, "provider.note.gmailWorkspace");
+        GmailAppPasswordUrl, ProviderNoteKeys.GmailWorkspace);
 
     /// <summary>
     /// Microsoft 365 / Outlook.com: interactive sign-in (MSAL) is used to obtain an
@@ -47,7 +47,7 @@ public sealed class ProviderCatalog : IProviderCatalog
     public static readonly ProviderPreset Microsoft = new(
         ProviderKind.Microsoft, MicrosoftId, "Microsoft 365 / Outlook.com",
         "outlook.office365.com", 993, SecurityMode.SslTls, AuthKind.MicrosoftOAuth,
-        null, "provider.note.microsoftSignIn");
+        null, ProviderNoteKeys.MicrosoftSignIn);
 
     /// <summary>
     /// Yahoo: a third-party app password (16 characters) is required instead of the account password.
@@ -55,7 +55,7 @@ public sealed class ProviderCatalog : IProviderCatalog
     public static readonly ProviderPreset Yahoo = new(
         ProviderKind.Yahoo, YahooId, "Yahoo Mail",
         "imap.mail.yahoo.com", 993, SecurityMode.SslTls, AuthKind.Password,
-        YahooAppPasswordUrl, "provider.note.yahooAppPassword");
+        YahooAppPasswordUrl, ProviderNoteKeys.YahooAppPassword);
 
     /// <summary>
     /// iCloud: with two-factor authentication an app-specific password is required.
@@ -63,7 +63,7 @@ public sealed class ProviderCatalog : IProviderCatalog
     public static readonly ProviderPreset ICloud = new(
         ProviderKind.ICloud, ICloudId, "iCloud Mail",
         "imap.mail.me.com", 993, SecurityMode.SslTls, AuthKind.Password,
-        ICloudAppPasswordUrl, "provider.note.icloudAppPassword");
+        ICloudAppPasswordUrl, ProviderNoteKeys.ICloudAppPassword);
 
     /// <summary>
     /// Any other server: host, port and secure mode are filled in by the user.

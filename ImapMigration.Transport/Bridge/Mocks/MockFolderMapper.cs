@@ -48,10 +48,10 @@ public sealed class MockFolderMapper : IFolderMapper
             // missing target, which gets WILL_BE_CREATED; an existing ordinary folder gets no
             // note.
             string? note = folder.Role == FolderRole.All
-                ? "GMAIL_ALL_MAIL_DUPLICATES"
+                ? FolderNoteCodes.GmailAllMailDuplicates
                 : folder.IsGmailVirtual
-                    ? "GMAIL_VIRTUAL_FOLDER"
-                    : exists ? null : "WILL_BE_CREATED";
+                    ? FolderNoteCodes.GmailVirtualFolder
+                    : exists ? null : FolderNoteCodes.WillBeCreated;
             // Virtual folders and folders with the Trash, Junk or All Mail role start unselected.
             bool selected = !folder.IsGmailVirtual &&
                             folder.Role is not (FolderRole.Trash or FolderRole.Junk or FolderRole.All);

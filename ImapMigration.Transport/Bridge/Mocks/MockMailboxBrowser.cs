@@ -6,6 +6,7 @@
 using ImapMigration.Core.Model;
 using ImapMigration.Transport.Common;
 using ImapMigration.Transport.Contracts;
+using ImapMigration.Transport.Providers;
 
 namespace ImapMigration.Transport.Bridge.Mocks;
 
@@ -29,7 +30,7 @@ public sealed class MockMailboxBrowser : IMailboxBrowser
             throw new TransportException(failure.Code, failure.Message)
             {
                 HelpUrl = failure.Code == TransportErrorCodes.AuthAppPasswordRequired
-                    ? "https://support.google.com/accounts/answer/185833"
+                    ? ProviderCatalog.GmailAppPasswordUrl
                     : null,
             };
         }

@@ -183,8 +183,8 @@ public sealed class MockMigrationEngine : IMigrationEngine
                     new FolderMapping("INBOX", "INBOX", true, true),
                     new FolderMapping("[Gmail]/Sent Mail", "Sent Items", true, true),
                     new FolderMapping("[Gmail]/Drafts", "Drafts", true, true),
-                    new FolderMapping("Работа/Проекты", "Работа/Проекты", false, true, "WILL_BE_CREATED"),
-                    new FolderMapping("Путешествия", "Путешествия", false, true, "WILL_BE_CREATED"),
+                    new FolderMapping("Работа/Проекты", "Работа/Проекты", false, true, FolderNoteCodes.WillBeCreated),
+                    new FolderMapping("Путешествия", "Путешествия", false, true, FolderNoteCodes.WillBeCreated),
                 },
                 new DateFilter(null, null))
         };
