@@ -40,9 +40,13 @@ public static class AccountKinds
 
     /// <summary>Messages per minute: 10 for personal accounts, 30 for all others.</summary>
     public static int MessagesPerMinuteCap(this AccountKind kind) =>
-        kind == AccountKind.Personal ? 10 : 30;
+        kind == AccountKind.Personal
+            ? TransportLimits.PersonalAccountMessagesPerMinute
+            : TransportLimits.MessagesPerMinuteHardCap;
 
     /// <summary>Recipients per day: 300 for personal accounts, 10 000 for all others.</summary>
     public static int DailyRecipientCap(this AccountKind kind) =>
-        kind == AccountKind.Personal ? 300 : 10_000;
+        kind == AccountKind.Personal
+            ? TransportLimits.PersonalAccountDailyRecipientLimit
+            : TransportLimits.DailyRecipientLimit;
 }

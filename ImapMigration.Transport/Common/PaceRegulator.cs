@@ -74,7 +74,7 @@ public sealed class SendPace
     {
         var cap = AccountKinds.MessagesPerMinuteCap(kind);
         // Requesting 50 against a cap of 30 gives 30, and a cap of 0 still yields 1.
-        var chosen = Math.Min(requestedPerMinute ?? 20, cap);
+        var chosen = Math.Min(requestedPerMinute ?? TransportLimits.DefaultMessagesPerMinute, cap);
         return new SendPace
         {
             MessagesPerMinute = Math.Max(1, chosen),
@@ -85,14 +85,14 @@ public sealed class SendPace
     /// <summary>
     /// Null switches off the per-minute check in PaceRegulator entirely.
     /// </summary>
-    public int? MessagesPerMinute { get; init; } = 20;
+    public int? MessagesPerMinute { get; init; } = TransportLimits.DefaultMessagesPerMinute;
 
-    public int DailyRecipientLimit { get; init; } = 10_000;
+    public int DailyRecipientLimit { get; init; } = TransportLimits.DailyRecipientLimit;
 
     /// <summary>
     /// PaceRegulator clamps this to between 1 and 4 parallel sends.
     /// </summary>
-    public int MaxParallel { get; init; } = 4;
+    public int MaxParallel { get; init; } = TransportLimits.MaxParallelSends;
 }
 
 /// <summary>
@@ -121,7 +121,7 @@ public sealed class PaceRegulator : IDisposable
     {
         _pace = pace;
         _clock = clock ?? SystemTransportClock.Instance;
-        _concurrency = new SemaphoreSlim(Math.Max(1, Math.Min(pace.MaxParallel, 4)));
+        _concurrency = new SemaphoreSlim(Math.Max(1, Math.Min(pace.MaxParallel, TransportLimits.MaxParallelSends)));
     }
 
     public int RecipientsToday
