@@ -232,8 +232,8 @@ public sealed class AppCommandRouter : IDisposable
     private static object Ping() => new
     {
         pong = true,
-        product = "IMAP to IMAP Email Migration Tool",
-        version = "3.2",
+        product = ProductInfo.Name,
+        version = ProductInfo.Version,
         serverTime = DateTimeOffset.Now.ToString("O"),
     };
 
@@ -911,10 +911,10 @@ public sealed class AppCommandRouter : IDisposable
         // when a report is built rather than when the bridge was created.
         var product = new RatingProduct
         {
-            Pid = 104,
+            Pid = ProductLinks.ProductId,
             Version = RatingVersion(),
             Sku = "IMM",
-            ProductName = "IMAP Migration",
+            ProductName = ProductInfo.DisplayName,
             AffiliateId = BuyLink.AffiliateIdOf(BuyLinkProduct),
             DataDirectory = ImapMigration.Core.Storage.AppPaths.DataDirectory,
             LogPath = ImapMigration.Core.Storage.AppLog.FilePath,
@@ -963,7 +963,7 @@ public sealed class AppCommandRouter : IDisposable
     internal static string RatingVersion()
     {
         Version? version = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version;
-        return version is { Major: > 0 } ? $"{version.Major}.{version.Minor}" : "3.2";
+        return version is { Major: > 0 } ? $"{version.Major}.{version.Minor}" : ProductInfo.Version;
     }
 
     /// <summary>
