@@ -543,7 +543,7 @@ public sealed partial class MigrationJournal : IDisposable
 
         JournalRecord? candidate = null;
         JournalRecord? latestStart = null;
-        int foldersFinished = 0;
+        int copiedSinceCompleted = 0;
         // Trace: for [start A, copied, end "completed", start B, copied, copied, start C, copied],
         // lastCompleted is 2, candidate is B, latestStart is C and the count is 3.
         for (int i = lastCompleted + 1; i < records.Count; i++)
@@ -559,7 +559,7 @@ public sealed partial class MigrationJournal : IDisposable
                 case JournalRecordType.Copied:
                     // Each copied record after the completion point adds one, and this total is
                     // passed on as the count.
-                    foldersFinished++;
+                    copiedSinceCompleted++;
                     break;
             }
         }
@@ -585,7 +585,7 @@ public sealed partial class MigrationJournal : IDisposable
             Revive(latestStart.SourceMailbox),
             Revive(latestStart.TargetMailbox),
             candidate.At,
-            foldersFinished,
+            copiedSinceCompleted,
             folders,
             new DateFilter(latestStart.Since, latestStart.Before));
     }

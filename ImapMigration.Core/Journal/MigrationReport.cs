@@ -92,15 +92,15 @@ public static class MigrationReport
             : "-";
     }
 
-    private static FolderLine Line(string source, ref Tally d)
+    private static FolderLine Line(string source, ref Tally tally)
     {
         string key = source ?? "?";
 
-        if (!d.byFolder.TryGetValue(key, out FolderLine? line))
+        if (!tally.ByFolder.TryGetValue(key, out FolderLine? line))
         {
             line = new FolderLine(key);
-            d.byFolder[key] = line;
-            d.digest.Folders.Add(line);
+            tally.ByFolder[key] = line;
+            tally.Digest.Folders.Add(line);
         }
 
         return line;
@@ -114,9 +114,9 @@ public static class MigrationReport
         ArgumentNullException.ThrowIfNull(records);
 
         Tally tally;
-        tally.digest = new Digest();
-        tally.byFolder = new Dictionary<string, FolderLine>(StringComparer.Ordinal);
-        Digest d = tally.digest;
+        tally.Digest = new Digest();
+        tally.ByFolder = new Dictionary<string, FolderLine>(StringComparer.Ordinal);
+        Digest d = tally.Digest;
 
         foreach (JournalRecord r in records)
         {
@@ -220,7 +220,7 @@ public static class MigrationReport
 
     private struct Tally
     {
-        public Dictionary<string, FolderLine> byFolder;
-        public Digest digest;
+        public Dictionary<string, FolderLine> ByFolder;
+        public Digest Digest;
     }
 }

@@ -247,7 +247,7 @@ public sealed class AppCommandRouter : IDisposable
         systemLanguage = System.Globalization.CultureInfo.CurrentUICulture.Name,
         trialLetterLimit = 25,
         journalDirectory = Path.Combine(
-            _options.JournalRoot ?? ImapMigration.Core.Storage.AppPaths.DataDirectory, "journal"),
+            _options.JournalRoot ?? AppPaths.DataDirectory, "journal"),
     };
 
     private object SetLanguage(UiPayload payload)
@@ -599,7 +599,7 @@ public sealed class AppCommandRouter : IDisposable
             throw new UiCommandException("BAD_REQUEST", "reportPath is empty");
         }
 
-        var root = _options.JournalRoot ?? ImapMigration.Core.Storage.AppPaths.DataDirectory;
+        var root = _options.JournalRoot ?? AppPaths.DataDirectory;
         string full;
         try
         {
@@ -879,7 +879,7 @@ public sealed class AppCommandRouter : IDisposable
             screen,
             RatingVersion(),
             locale,
-            ImapMigration.Core.Storage.AppPaths.DataDirectory);
+            AppPaths.DataDirectory);
     }
 
     private Task<object?> HandleRatingAsync(string command, UiPayload payload)
@@ -916,8 +916,8 @@ public sealed class AppCommandRouter : IDisposable
             Sku = "IMM",
             ProductName = ProductInfo.DisplayName,
             AffiliateId = BuyLink.AffiliateIdOf(BuyLinkProduct),
-            DataDirectory = ImapMigration.Core.Storage.AppPaths.DataDirectory,
-            LogPath = ImapMigration.Core.Storage.AppLog.FilePath,
+            DataDirectory = AppPaths.DataDirectory,
+            LogPath = AppLog.FilePath,
             IsRegistered = () => _license.IsLicensed(_settings),
             HardwareId = ImapMigration.Core.License.HardwareId.Get,
             LicenseKey = () => _settings.LicenseKey,
@@ -1082,11 +1082,11 @@ public sealed class AppCommandRouter : IDisposable
         foreach (var account in accounts)
         {
             if (string.IsNullOrWhiteSpace(account)) continue;
-            var at2 = account.IndexOf('@');
+            var atSign = account.IndexOf('@');
             // The local part is the text before the first '@', or the whole account when there is
             // no '@' or it comes first, so the same three-character minimum as RememberLogins
             // applies.
-            var login = (at2 > 0 ? account[..at2] : account).Trim();
+            var login = (atSign > 0 ? account[..atSign] : account).Trim();
             if (login.Length < 3) continue;
 
             var index = at;

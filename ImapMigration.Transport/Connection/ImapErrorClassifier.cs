@@ -26,11 +26,6 @@ public readonly record struct ImapFailureCode(string Code, string Message);
 public static partial class ImapErrorClassifier
 {
     /// <summary>
-    /// Declared as a constant so it can serve as a pattern in the is tests below.
-    /// </summary>
-    private const SecurityMode SslSecurity = SecurityMode.SslTls;
-
-    /// <summary>
     /// The trailing word boundary rejects longer numbers: AADSTS650011 does not match, but
     /// AADSTS65001 followed by a colon does.
     /// </summary>
@@ -132,7 +127,7 @@ public static partial class ImapErrorClassifier
             {
                 CheckStage.Dns => new(TransportErrorCodes.DnsFailed, "Server name lookup timed out."),
                 CheckStage.Connect => new(TransportErrorCodes.ConnectFailed, "The server did not accept the connection in time: wrong port or a firewall."),
-                CheckStage.Tls when security is SslSecurity => new(TransportErrorCodes.ServerSilent, "The server accepted the connection but never started the TLS handshake."),
+                CheckStage.Tls when security is SecurityMode.SslTls => new(TransportErrorCodes.ServerSilent, "The server accepted the connection but never started the TLS handshake."),
                 CheckStage.Tls => new(TransportErrorCodes.TlsFailed, "The server sent no plain-text greeting: this port most likely expects SSL/TLS."),
                 _ => new(fromText ?? TransportErrorCodes.ConnectFailed, "The server stopped responding."),
             };
@@ -186,7 +181,7 @@ public static partial class ImapErrorClassifier
                 // STARTTLS or plain text, otherwise it names the handshake after STARTTLS.
                 if (error is SslHandshakeException or System.Security.Authentication.AuthenticationException)
                 {
-                    return new(TransportErrorCodes.TlsFailed, security is SslSecurity ? "SSL/TLS handshake failed: this port most likely expects STARTTLS or no encryption." : "SSL/TLS handshake failed after STARTTLS.");
+                    return new(TransportErrorCodes.TlsFailed, security is SecurityMode.SslTls ? "SSL/TLS handshake failed: this port most likely expects STARTTLS or no encryption." : "SSL/TLS handshake failed after STARTTLS.");
                 }
 
                 // A certificate the handshake accepted, or a POP3, SMTP, HTTP or SSH banner, means the
@@ -196,7 +191,7 @@ public static partial class ImapErrorClassifier
                     return new(TransportErrorCodes.ConnectFailed, "The server on this port does not speak IMAP.");
                 }
 
-                return new(TransportErrorCodes.TlsFailed, security is SslSecurity ? "The connection broke during the SSL/TLS handshake." : "The server closed the connection: this port most likely expects SSL/TLS.");
+                return new(TransportErrorCodes.TlsFailed, security is SecurityMode.SslTls ? "The connection broke during the SSL/TLS handshake." : "The server closed the connection: this port most likely expects SSL/TLS.");
             case CheckStage.Capability:
                 // Server text wins; otherwise connection-type exceptions give CONNECT_FAILED and
                 // anything else gives UNKNOWN.

@@ -111,7 +111,7 @@ internal static class NetworkSteps
         }
         // With an empty address array the loop never runs and last stays null, so a generic
         // CONNECT_FAILED with an empty raw detail is thrown.
-        throw last as StageFailureException ?? new StageFailureException(
+        throw last ?? new StageFailureException(
             CheckStage.Connect, TransportErrorCodes.ConnectFailed, "Cannot connect to the server.", lastRaw);
     }
 

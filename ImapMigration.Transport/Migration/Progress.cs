@@ -125,12 +125,12 @@ internal sealed class ProgressTracker
     {
         Trim(now);
         var totals = Totals;
-        int copiedPlanned = _folders.Sum(f => f.Copied);
+        int copied = _folders.Sum(f => f.Copied);
         int remaining = totals.Planned - totals.Processed;
 
         // With nothing left the estimate is zero. With work left but no copies yet, or no bytes in
         // the last minute, it is unknown (null).
-        if (remaining <= 0 || copiedPlanned == 0 || _bytes.Count == 0)
+        if (remaining <= 0 || copied == 0 || _bytes.Count == 0)
         {
             return remaining > 0 ? null : TimeSpan.Zero;
         }
@@ -153,8 +153,8 @@ internal sealed class ProgressTracker
         // The average size uses all bytes since the start, while the rate uses only the last
         // minute. Example: 10 MB over 20 copies gives 0.5 MB per message, and 6 MB in a 60 s
         // window gives 0.1 MB/s. With 100 remaining, the estimate is 100 × 0.5 / 0.1 = 500 s.
-        double averageSizeInPlanned = (double)_bytesCopied / copiedPlanned;
-        double seconds = remaining * averageSizeInPlanned / rate;
+        double averageSize = (double)_bytesCopied / copied;
+        double seconds = remaining * averageSize / rate;
 
         // Estimates too large for a TimeSpan are reported as unknown instead of overflowing.
         return seconds > TimeSpan.MaxValue.TotalSeconds / 2 ? null : TimeSpan.FromSeconds(seconds);

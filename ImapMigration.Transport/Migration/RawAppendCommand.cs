@@ -160,7 +160,7 @@ public static class RawAppendCommand {
             && uint.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out var validity)
             && uint.TryParse(parts[1].Split(':')[0], NumberStyles.None, CultureInfo.InvariantCulture, out var uid)
             ? (validity, uid)
-            : ((uint? UidValidity, uint? Uid))default;
+            : (null, null);
     }
 
     /// <summary>Turns the server's refusal text into the application failure code: <c>THROTTLED</c> or <c>MESSAGE_TOO_LARGE</c>; the rest is <c>APPEND_REJECTED</c>.</summary>
@@ -171,7 +171,7 @@ public static class RawAppendCommand {
         var text = response ?? string.Empty;
         // The throttle check runs first, so a text such as "[OVERQUOTA] size limit" ends up
         // THROTTLED and retryable, not MESSAGE_TOO_LARGE.
-        if (ThrottleHint.Looks(text)) {
+        if (ThrottleHint.Matches(text)) {
             return (TransportErrorCodes.Throttled, true);
         }
         // Size refusals are found by the [TOOBIG] code or by plain phrases, ignoring case. A text

@@ -24,7 +24,7 @@ public static class ThrottleHint {
     /// <summary> Whether the notification asks to slow down. The check is case-insensitive. </summary>
     /// <param name="response">The exact notification text as it arrived from the provider.</param>
     /// <returns>Yes – the provider asks to slow down.</returns>
-    public static bool Looks(string response) {
+    public static bool Matches(string response) {
         if (string.IsNullOrEmpty(response)) {
             return false;
         }

@@ -174,9 +174,9 @@ public sealed class ProviderCatalog : IProviderCatalog
         if (!MailAddressUtil.LooksLikeAddress(emailAddress)) return null;
         // A fully-qualified domain may end in a dot, which is stripped.
         var normalized = MailAddressUtil.Normalize(emailAddress);
-        var s = normalized[(normalized.IndexOf('@') + 1)..];
+        var domain = normalized[(normalized.IndexOf('@') + 1)..];
         // For example, a domain part "Mail.Example.COM." becomes "mail.example.com". TrimEnd
         // removes every trailing dot, not just one.
-        return s.TrimEnd('.').ToLower(CultureInfo.InvariantCulture);
+        return domain.TrimEnd('.').ToLower(CultureInfo.InvariantCulture);
     }
 }

@@ -11,7 +11,6 @@ using ImapMigration.Core.Model;
 using ImapMigration.Core.Storage;
 using ImapMigration.Transport.Common;
 using ImapMigration.Transport.Contracts;
-using System.Runtime.InteropServices;
 
 namespace ImapMigration.Transport.Bridge.Mocks;
 
@@ -281,10 +280,10 @@ public sealed class MockMigrationEngine : IMigrationEngine
         if (processed <= 0 || total <= processed) return null;
         var seconds = (DateTimeOffset.Now - started).TotalSeconds;
         // Rate against time in the run.
-        var msPerSecond = processed / Math.Max(0.5, seconds);
+        var perSecond = processed / Math.Max(0.5, seconds);
         // Example: 520 processed after 6.5 s gives 80 per second, so 2080 remaining yields 26 s;
         // the 0.5 s and 1 per second floors keep an early reading from dividing by near zero.
-        return TimeSpan.FromSeconds((total - processed) / Math.Max(1, msPerSecond));
+        return TimeSpan.FromSeconds((total - processed) / Math.Max(1, perSecond));
     }
 
     private void Report(IProgress<MigrationProgress> progress, List<FolderPlan> plans,
