@@ -47,7 +47,7 @@ public static class BridgePayloads
         {
             throw new UiCommandException("BAD_REQUEST", $"endpoint.port is {port}");
         }
-        // Security, auth and provider default to Tls, Plain and Generic when absent or not a
+        // Security, auth and provider default to SslTls, Password and Generic when absent or not a
         // recognised name, and the user name is trimmed like the host.
         return new MailboxEndpoint(
             host,

@@ -3,7 +3,7 @@
  */
 namespace ImapMigration.Transport.Contracts;
 
-// 임의 IMAP 명령을 직접 쓰는 raw 채널의 추상화. 인증과 연결은 커넥터가 맡는다.
+// A raw channel for writing any IMAP command by hand; the connector connects and signs it in.
 public interface IRawImapChannel : IAsyncDisposable
 {
     Stream Stream { get; }

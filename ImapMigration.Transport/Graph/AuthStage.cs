@@ -3,7 +3,7 @@
  */
 namespace ImapMigration.Transport.Graph;
 
-// 마이크로소프트 인증의 진행 단계.
+// The stages of a Microsoft sign-in.
 public enum AuthStage
 {
     Browser,

@@ -61,7 +61,7 @@ public sealed class FolderMapper : IFolderMapper
     // must end up in "Sent Items", not in a freshly created "Отправленные".
     private static MailFolderInfo? MatchByRole(MailFolderInfo folder, IReadOnlyList<MailFolderInfo> target, char separator)
     {
-        // An Unknown role matches a selectable destination folder with the same full name, written
+        // A None role matches a selectable destination folder with the same full name, written
         // with the destination separator, ignoring case. A virtual role always returns null.
         if (folder.Role == FolderRole.None || FolderRoles.IsVirtual(folder.Role))
             // custom folders match by their exact name only; virtual folders have no counterpart

@@ -45,7 +45,7 @@ public static class FolderRoles
         ArgumentNullException.ThrowIfNull(fullName);
 
         // INBOX is matched against the whole name. A nested "Archive/INBOX" therefore reaches the
-        // leaf lookup, where "INBOX" is not in the table, and its role is Unknown.
+        // leaf lookup, where "INBOX" is not in the table, and its role is None.
         if (string.Equals(fullName, "INBOX", StringComparison.OrdinalIgnoreCase))
             return FolderRole.Inbox;
 
@@ -89,7 +89,7 @@ public static class FolderRoles
     };
 
     /// <summary>
-    /// All, Starred, Important and Unknown get an empty string.
+    /// All, Flagged, Important and None get an empty string.
     /// </summary>
     public static string DefaultName(FolderRole role) => role switch
     {

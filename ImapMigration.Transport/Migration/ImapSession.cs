@@ -268,7 +268,7 @@ internal sealed class ImapSession : IAsyncDisposable
 
     /// <summary>
     /// Retryable = a mid-run connection/server blip. Credential/policy failures (<c>AUTH_FAILED</c>,
-    /// <c>OAUTH_CONSENT_REQUIRED</c>, …) and anything in the local journal are never retried.
+    /// <c>AUTH_ADMIN_CONSENT_REQUIRED</c>, …) and anything in the local journal are never retried.
     /// </summary>
     public static bool IsTransient(Exception error, CancellationToken userToken)
     {

@@ -4,7 +4,7 @@
  */
 namespace ImapMigration.Transport.Providers;
 
-// 프로바이더별 안내 문구의 안정 키.
+// Stable keys of the per-provider notes.
 public static class ProviderNoteKeys
 {
     /// <summary>

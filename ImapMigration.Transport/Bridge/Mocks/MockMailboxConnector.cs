@@ -55,9 +55,9 @@ public sealed class MockMailboxConnector : IMailboxConnector
             // throws out of the loop, and no result is returned.
             await Task.Delay(MockWorld.StageDelayMs[stage], ct).ConfigureAwait(false);
 
-            // Example: a Login failure with no encryption gives Resolve and Tcp passed, Tls
-            // skipped, Capabilities passed, Login failed and Folders skipped, plus an unsuccessful
-            // result carrying the code.
+            // Example: a Login failure with no encryption gives Dns and Connect passed, Tls
+            // skipped, Capability passed, Login failed and ListFolders skipped, plus an
+            // unsuccessful result carrying the code.
             if (failure is (var failedStage, var code, var reason) && failedStage == stage)
             {
                 broken = true;
