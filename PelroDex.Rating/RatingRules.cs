@@ -53,11 +53,11 @@ public static class RatingRules
     /// <summary>A new major version must also be this old before the dialog re-opens.</summary>
     public const int MinDaysNewMajor = 30;
 
-    /// <summary>Policy freshness window, seven days (invariant 8).</summary>
+    /// <summary>Policy freshness window, seven days.</summary>
     public const long PolicyTtl = 7L * Day;
 
     /// <summary>
-    /// The whole show/no-show rule (invariant 1). Every clause is an
+    /// The whole show/no-show rule. Every clause is an
     /// early <see langword="return"/> of <see langword="false"/>.
     /// <list type="number">
     /// <item><description>Once per run: refuse when <see cref="RatingSnapshot.ShownThisRun"/> is already
@@ -66,7 +66,7 @@ public static class RatingRules
     /// <item><description>Unreadable state: the counters cannot be trusted, so no prompt this run.</description></item>
     /// <item><description>Terminal: already rated, never again.</description></item>
     /// <item><description><see cref="RatingSnapshot.MsSinceNag"/> &lt; <c>QuietAfterNagSec</c> * 1000:
-    ///   short quiet period after any nag (invariant 4).</description></item>
+    ///   short quiet period after any nag.</description></item>
     /// <item><description>Trial only: <c>TrialAllowed == 0</c> refuses; <c>SuccessCount &lt; MinSuccess</c>
     ///   refuses; trial days since
     ///   <see cref="FirstSeenOrNow"/> (the stored <c>FirstSeen</c>, or <c>now</c> when
@@ -174,7 +174,7 @@ public static class RatingRules
     }
 
     /// <summary>
-    /// Records a show in <paramref name="st"/> (invariant 2): if <c>WindowStart &lt;= 0</c>, lies in the
+    /// Records a show in <paramref name="st"/>: if <c>WindowStart &lt;= 0</c>, lies in the
     /// future, or the window has lapsed (<c>now - WindowStart &gt;= 365 days</c>), starts a fresh window with
     /// <c>ShownCount = 1</c>, otherwise increments it; always sets <c>LastShown = now</c>. Save is the
     /// caller's job.
@@ -218,7 +218,7 @@ public static class RatingRules
         return firstSeen > 0 && firstSeen <= now ? firstSeen : now;
     }
 
-    /// <summary>Whether a cached policy is fresh enough to trust (invariant 8): <c>0 &lt; fetched &lt;= now</c> and <c>now - fetched &lt; 7 days</c>.</summary>
+    /// <summary>Whether a cached policy is fresh enough to trust: <c>0 &lt; fetched &lt;= now</c> and <c>now - fetched &lt; 7 days</c>.</summary>
     /// <param name="fetched">Unix time the policy was last stored. <c>0</c> when never.</param>
     /// <param name="now">Current time, Unix seconds.</param>
     /// <returns>Whether the policy is fresh.</returns>
