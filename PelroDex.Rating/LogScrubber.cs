@@ -59,9 +59,9 @@ public static class LogScrubber
     // are dropped first, so they can never pass for a mark.
     private static readonly (string Mark, string Keep)[] Tokens =
     [
-        ("%USER%", "\uE000"), ("%PATH%", "\uE001"), ("%FILE%", "\uE002"), ("%NAME%", "\uE003"),
-        ("%EMAIL%", "\uE004"), ("%KEY%", "\uE005"), ("%HID%", "\uE006"), ("%HOST%", "\uE007"),
-        ("%IP%", "\uE008"), ("%GUID%", "\uE009"), ("%VALUE%", "\uE00A")
+        (UserMark, UserToken), (PathMark, PathToken), (FileMark, FileToken), (NameMark, NameToken),
+        (EmailMark, EmailToken), (KeyMark, KeyToken), (HidMark, HidToken), (HostMark, HostToken),
+        (IpMark, IpToken), (GuidMark, GuidToken), (ValueMark, ValueToken)
     ];
     /// <summary>
     /// These bounds must enclose every token in Tokens, eleven characters from E000 to E00A.
@@ -70,8 +70,7 @@ public static class LogScrubber
     /// </summary>
     private const char FirstToken = '\uE000', LastToken = '\uE00A'; // where the words are kept
     /// <summary>
-    /// Each of these constants must equal the token paired with the same mark in Tokens; otherwise
-    /// TokensToMarks would write a different mark back for it.
+    /// The token each mark is held as in Tokens while the text is scrubbed.
     /// </summary>
     private const string UserToken = "\uE000";
     private const string PathToken = "\uE001";

@@ -1055,23 +1055,23 @@ public sealed class AppCommandRouter : IDisposable
         // becomes "Folder: %NAME% (gone)".
         line = ServerFolderName.Replace(
             line,
-            m => m.Groups["word"].Value + "%NAME%");
+            m => m.Groups["word"].Value + LogScrubber.NameMark);
         // Replaces the name after "does not exist" up to " |" or the end, but skips a following
         // "(" or a lone placeholder, so text already scrubbed is left alone.
         line = ServerFolderAfterGone.Replace(
             line,
-            m => m.Groups["word"].Value + "%NAME%");
+            m => m.Groups["word"].Value + LogScrubber.NameMark);
         // Replaces a name between the keyword and "not found" or "does not exist"; the name cannot
         // contain | or :, and a name that is already a placeholder is skipped.
         line = ServerFolderBeforeGone.Replace(
             line,
-            m => m.Groups["word"].Value + "%NAME%");
+            m => m.Groups["word"].Value + LogScrubber.NameMark);
         // Replaces an unlabelled name after " | " or ": " that precedes "does not exist", unless
         // it ends with mailbox, folder, label, account or user, optionally followed by a
         // placeholder: "x | Sent Items does not exist" becomes "x | %NAME% does not exist".
         line = ServerBareNameGone.Replace(
             line,
-            m => m.Groups["word"].Value + "%NAME%");
+            m => m.Groups["word"].Value + LogScrubber.NameMark);
 
         // Without a " | " the line keeps its logins; login scrubbing only covers text after the
         // first separator.
@@ -1109,10 +1109,10 @@ public sealed class AppCommandRouter : IDisposable
 
                 if (standalone)
                 {
-                    line = string.Concat(line.AsSpan(0, hit), "%USER%", line.AsSpan(end));
+                    line = string.Concat(line.AsSpan(0, hit), LogScrubber.UserMark, line.AsSpan(end));
                     // Resumes after the inserted token, so the replacement text itself is never
                     // rescanned.
-                    index = hit + "%USER%".Length;
+                    index = hit + LogScrubber.UserMark.Length;
                 }
                 else
                 {
