@@ -872,7 +872,7 @@ public sealed class RatingService
 		});
 	}
 
-	private System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> EventFields(string type)
+	private List<KeyValuePair<string, string>> EventFields(string type)
 	{
 		int stars;
 		string eventId;
