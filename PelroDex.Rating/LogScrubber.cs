@@ -57,7 +57,7 @@ public static class LogScrubber
     // While the text is scrubbed, every mark is held as a private-use character of its own,
     // so that no later check can match inside a mark. Such characters coming from outside
     // are dropped first, so they can never pass for a mark.
-    private static readonly (string Mark, string Keep)[] Tokens =
+    private static readonly (string Mark, string Token)[] Tokens =
     [
         (UserMark, UserToken), (PathMark, PathToken), (FileMark, FileToken), (NameMark, NameToken),
         (EmailMark, EmailToken), (KeyMark, KeyToken), (HidMark, HidToken), (HostMark, HostToken),
@@ -220,8 +220,8 @@ public static class LogScrubber
         // Each token is one private-use character that no mark text contains, so the order of
         // these replacements does not change the result.
         var result = text;
-        foreach (var (mark, keep) in Tokens)
-            result = result.Replace(keep, mark, StringComparison.Ordinal);
+        foreach (var (mark, token) in Tokens)
+            result = result.Replace(token, mark, StringComparison.Ordinal);
         return result;
     }
     // Whether a value is already a mark, alone or followed by the ending of a file.
@@ -337,7 +337,7 @@ public static class LogScrubber
     private static string[] ProductNames(string productName, string sku)
     {
         // The list holds at most three names: the name, the name without spaces, and the code.
-        var names = new System.Collections.Generic.List<string>(3);
+        var names = new List<string>(3);
         string name = (productName ?? "").Trim();
         // A name shorter than three characters is not used, since it could match too much of the
         // text.
@@ -619,8 +619,8 @@ public static class LogScrubber
     private static string MarksToTokens(string text)
     {
         var result = text;
-        foreach (var (mark, keep) in Tokens)
-            result = result.Replace(mark, keep, StringComparison.Ordinal);
+        foreach (var (mark, token) in Tokens)
+            result = result.Replace(mark, token, StringComparison.Ordinal);
         return result;
     }
 
